@@ -2,7 +2,6 @@ using Nop.Core;
 using Nop.Core.Domain.Cms;
 using Nop.Core.Domain.Configuration;
 using Nop.Core.Domain.Localization;
-using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.ScheduleTasks;
 using Nop.Core.Infrastructure;
 using Nop.Data.Migrations;
@@ -84,7 +83,7 @@ public class SalesChatbotPlugin : BasePlugin, IWidgetPlugin
         if (spanishLanguageId != 0)
         {
             await _localizationService.AddOrUpdateLocaleResourceAsync(
-                SalesChatbotLocaleResources.Resources.ToDictionary(entry => entry.Key, entry => entry.Value.EsMx),
+                SalesChatbotLocaleResources.Resources.ToDictionary(entry => entry.Key, entry => entry.Value.Es),
                 spanishLanguageId);
         }
     }

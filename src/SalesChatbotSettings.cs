@@ -1,5 +1,4 @@
 using Nop.Core.Configuration;
-using Nop.Core.Domain.Orders;
 using Nop.Plugin.Misc.SalesChatbot.Data;
 
 namespace Nop.Plugin.Misc.SalesChatbot;

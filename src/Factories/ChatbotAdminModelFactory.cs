@@ -190,7 +190,7 @@ public class ChatbotAdminModelFactory
             _ => null
         };
 
-        var entries = await _knowledgeBaseService.SearchEntriesAsync(
+        var entries = await _knowledgeBaseService.SearchEntriesAsync(0,
             keywords: searchModel.SearchKeywords,
             categoryId: categoryId,
             active: active,
@@ -286,7 +286,7 @@ public class ChatbotAdminModelFactory
             ? _dateTimeHelper.ConvertToUtcTime(searchModel.SearchCreatedTo.Value.AddDays(1), timeZone)
             : null;
 
-        var conversations = await _conversationService.SearchConversationsAsync(
+        var conversations = await _conversationService.SearchConversationsAsync(0,
             createdFromUtc: createdFrom,
             createdToUtc: createdTo,
             pageIndex: searchModel.Page - 1,
@@ -429,7 +429,7 @@ public class ChatbotAdminModelFactory
         searchModel.AvailableStatuses.Add(new SelectListItem(await ResourceAsync("Option.All"), "0"));
         searchModel.AvailableStatuses.Add(new SelectListItem(await LeadStatusTextAsync((int)ChatbotLeadStatus.New), "1"));
         searchModel.AvailableStatuses.Add(new SelectListItem(await LeadStatusTextAsync((int)ChatbotLeadStatus.Contacted), "2"));
-        searchModel.AvailableStatuses.Add(new SelectListItem(await LeadStatusTextAsync((int)ChatbotLeadStatus.Discarded), "3"));
+        searchModel.AvailableStatuses.Add(new SelectListItem(await LeadStatusTextAsync((int)ChatbotLeadStatus.Closed), "3"));
 
         searchModel.SetGridPageSize();
 
@@ -445,11 +445,11 @@ public class ChatbotAdminModelFactory
         {
             1 => (int)ChatbotLeadStatus.New,
             2 => (int)ChatbotLeadStatus.Contacted,
-            3 => (int)ChatbotLeadStatus.Discarded,
+            3 => (int)ChatbotLeadStatus.Closed,
             _ => null
         };
 
-        var leads = await _leadService.SearchLeadsAsync(
+        var leads = await _leadService.SearchLeadsAsync(0,
             statusId: statusId,
             keywords: searchModel.SearchKeywords,
             pageIndex: searchModel.Page - 1,

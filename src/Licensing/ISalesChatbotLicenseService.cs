@@ -16,9 +16,9 @@ public interface ISalesChatbotLicenseService
     /// <summary>
     /// Both tuples give the trial usage count next to its limit for the store.
     /// </summary>
-    Task<(int Used, int Max)> GetTrialConversationUsageAsync(int storeId);
+    Task<(int Used, int Limit)> GetTrialConversationUsageAsync(int storeId);
 
-    Task<(int Used, int Included)> GetTrialKnowledgeUsageAsync(int storeId);
+    Task<(int Used, int Limit)> GetTrialKnowledgeUsageAsync(int storeId);
 
     void InvalidateCache();
 }

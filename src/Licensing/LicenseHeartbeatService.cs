@@ -13,31 +13,6 @@ using Nop.Services.Plugins;
 namespace Nop.Plugin.Misc.SalesChatbot.Licensing;
 
 /// <summary>
-/// Outcome of one online validation attempt, for the storefront status page.
-/// </summary>
-public sealed class LicenseHeartbeatOutcome
-{
-    /// <summary>
-    /// True when a verdict was accepted and recorded.
-    /// </summary>
-    public bool Succeeded { get; init; }
-
-    /// <summary>
-    /// Verdict status on success: Valid, Revoked, or NotFound.
-    /// </summary>
-    public string Status { get; init; }
-
-    /// <summary>
-    /// Short reason on failure (disabled, unreachable, rejected, unverified).
-    /// </summary>
-    public string Reason { get; init; }
-
-    public static LicenseHeartbeatOutcome Ok(string status) => new() { Succeeded = true, Status = status };
-    public static LicenseHeartbeatOutcome Failed(string reason) => new() { Succeeded = false, Reason = reason };
-    public static LicenseHeartbeatOutcome Disabled() => new() { Succeeded = false, Reason = "disabled" };
-}
-
-/// <summary>
 /// Liveness heartbeat: POSTs the customer key and this site's host to the
 /// license server, verifies the signed verdict, and caches it for the online
 /// layer. Fails open: a failed attempt leaves the previous verdict in place.

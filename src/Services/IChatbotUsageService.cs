@@ -9,7 +9,7 @@ public interface IChatbotUsageService
     /// <summary>
     /// Spend is counted in micros, so whole amounts are held as integers without rounding.
     /// </summary>
-    Task<(int RequestsToday, long SpendTodayMicros)> GetAiUsageAsync(int storeId);
+    Task<(int aiMessagesToday, long estimatedCostMicrosThisMonth)> GetAiUsageAsync(int storeId);
 
     Task RecordAiUsageAsync(int storeId, int tokensIn, int tokensOut, long costMicros);
 }

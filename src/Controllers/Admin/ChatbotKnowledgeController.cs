@@ -15,7 +15,6 @@ using Nop.Services.Localization;
 using Nop.Services.Messages;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
-using Nop.Web.Framework.Security;
 
 namespace Nop.Plugin.Misc.SalesChatbot.Controllers.Admin;
 
@@ -135,7 +134,7 @@ public class ChatbotKnowledgeController : BasePluginController
         // The trial lock is checked only when the entry goes from inactive to active. Editing an
         // entry that is already active never trips it, and saving still succeeds with the entry
         // stored as inactive.
-        if (model.Active && !wasActive && await _licenseService.IsKnowledgeActivationLockedAsync())
+        if (model.Active && !wasActive && await _licenseService.IsKnowledgeActivationLockedAsync(0))
         {
             entry.Active = false;
             return true;
@@ -360,7 +359,7 @@ public class ChatbotKnowledgeController : BasePluginController
 
             // Every outcome other than Answered maps to its own resource key,
             // Knowledge.Tester.Ai.{Outcome}.
-            if (result.Outcome != Services.Ai.ChatbotAiOutcome.Answered)
+            if (result.Outcome != Services.Ai.ChatbotAiOutcome.Success)
             {
                 var outcome = await ResourceAsync($"Knowledge.Tester.Ai.{result.Outcome}");
                 return Json(new { success = false, message = outcome });
@@ -390,7 +389,7 @@ public class ChatbotKnowledgeController : BasePluginController
     public async Task<IActionResult> ExportCsv()
     {
         // The whole knowledge base is exported as one page.
-        var entries = await _knowledgeBaseService.SearchEntriesAsync(pageIndex: 0, pageSize: int.MaxValue);
+        var entries = await _knowledgeBaseService.SearchEntriesAsync(0, pageIndex: 0, pageSize: int.MaxValue);
         // All languages are included, hidden ones too, so every entry's language code can be
         // written out. Entries with language 0 get an empty code, which imports back as global.
         var languages = (await _languageService.GetAllLanguagesAsync(true)).ToDictionary(language => language.Id, language => language.UniqueSeoCode ?? string.Empty);
@@ -491,7 +490,7 @@ public class ChatbotKnowledgeController : BasePluginController
             var languageId = languageCode.Length > 0 && languagesByCode.TryGetValue(languageCode, out var mappedId) ? mappedId : 0;
 
             // Match on question + language.
-            var entry = await _knowledgeBaseService.FindByQuestionAsync(question, languageId);
+            var entry = await _knowledgeBaseService.FindByQuestionAsync(question, languageId, 0);
             var isNew = entry == null;
             entry ??= new ChatbotKnowledgeEntry { StoreId = 0 };
 
@@ -529,7 +528,7 @@ public class ChatbotKnowledgeController : BasePluginController
             // Trial cap: blocked activations land inactive.
             var wasActive = !isNew && entry.Active;
             entry.Active = active;
-            if (active && !wasActive && await _licenseService.IsKnowledgeActivationLockedAsync())
+            if (active && !wasActive && await _licenseService.IsKnowledgeActivationLockedAsync(0))
                 entry.Active = false;
 
             if (isNew)

@@ -7,6 +7,7 @@ using Nop.Plugin.Misc.SalesChatbot.Services.Onboarding;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
+using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
 

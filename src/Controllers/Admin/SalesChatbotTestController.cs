@@ -12,6 +12,7 @@ using Nop.Plugin.Misc.SalesChatbot.Services;
 using Nop.Plugin.Misc.SalesChatbot.Services.Ai;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
+using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
 
@@ -96,7 +97,7 @@ public class SalesChatbotTestController : BasePluginController
         return await _localizationService.GetResourceAsync(
             $"Plugins.Misc.SalesChatbot.Widget.{shortKey}",
             languageId,
-            retrieveFromDatabase: true,
+            logIfNotFound: true,
             defaultValue: string.Empty,
             returnEmptyIfNotFound: false);
     }
@@ -259,7 +260,7 @@ public class SalesChatbotTestController : BasePluginController
             string? aiSkippedText = null;
             // A note is shown only when AI was attempted and did not succeed; when no attempt was
             // made the outcome is null.
-            if (result.AiAttemptOutcome is { } aiOutcome and not ChatbotAiOutcome.Succeeded)
+            if (result.AiAttemptOutcome is { } aiOutcome and not ChatbotAiOutcome.Success)
             {
                 aiSkippedText = string.Format(
                     await ResourceAsync("Test.Diag.AiSkipped"),

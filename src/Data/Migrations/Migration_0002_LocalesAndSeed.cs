@@ -51,7 +51,7 @@ namespace Nop.Plugin.Misc.SalesChatbot.Data.Migrations
                 foreach (var kvp in SalesChatbotLocaleResources.Resources)
                 {
                     var resourceName = kvp.Key;
-                    var value = isSpanish ? kvp.Value.Spanish : kvp.Value.English;
+                    var value = isSpanish ? kvp.Value.Es : kvp.Value.En;
 
                     // Matches the name case-insensitively within the same language.
                     var stored = existing.FirstOrDefault(x =>

@@ -53,13 +53,13 @@ public class ChatbotSetupStatusService : IChatbotSetupStatusService
             KnowledgeReviewed = activeEntryCount > 0
                 && !string.IsNullOrEmpty(settings.KbReviewedUtc),
             AppearanceTouched = !string.IsNullOrEmpty(settings.AppearanceTouchedUtc),
-            AiConnected = settings.OperationMode != ChatbotOperationMode.KnowledgeBaseOnly
+            AiConnected = settings.OperationMode != (int)Domain.ChatbotOperationMode.RulesOnly
                 && !string.IsNullOrEmpty(settings.AiApiKeyEncrypted)
                 && !string.IsNullOrEmpty(settings.AiConnectionOkUtc),
             LeadCaptureReady = settings.LeadCaptureEnabled && settings.NotifyLeadByEmail,
             IsTrialActive = licenseStatus.IsTrial,
             TrialConversationsUsed = usage.Used,
-            TrialConversationsQuota = usage.Quota
+            TrialConversationsQuota = usage.Limit
         };
 
         return status;

@@ -1,0 +1,60 @@
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+using Nop.Data;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Nop.Plugin.Misc.SalesChatbot.Tests;
+
+/// <summary>The example store (stand-in host and plug-in) on its own SQLite file, served in memory.</summary>
+public sealed class StoreFactory : WebApplicationFactory<Program>
+{
+    public StoreFactory(string databasePath = null)
+    {
+        DatabasePath = databasePath ?? Path.Combine(Path.GetTempPath(), $"scb-test-{Guid.NewGuid():N}.db");
+    }
+
+    public string DatabasePath { get; }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseSetting("StoreDatabase", DatabasePath);
+
+    /// <summary>Runs work with the services of a new scope, as a request would.</summary>
+    public async Task<T> WithScopeAsync<T>(Func<IServiceProvider, Task<T>> work)
+    {
+        using var scope = Services.CreateScope();
+        return await work(scope.ServiceProvider);
+    }
+
+    public IQueryable<T> Table<T>() where T : Core.BaseEntity => Services.GetRequiredService<INopDataProvider>().GetTable<T>();
+
+    public int Execute(string sql)
+    {
+        using var connection = new SqliteConnection($"Data Source={DatabasePath}");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        return command.ExecuteNonQuery();
+    }
+
+    /// <summary>A client whose POSTs carry the antiforgery token of a page it has read.</summary>
+    public async Task<(HttpClient Client, string Token)> ClientWithTokenAsync(string page = "/Admin")
+    {
+        var client = CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        var html = await client.GetStringAsync(page);
+        var token = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        client.DefaultRequestHeaders.Add("RequestVerificationToken", token);
+        return (client, token);
+    }
+
+    public static FormUrlEncodedContent Form(params (string Name, string Value)[] fields) =>
+        new(fields.Select(field => new KeyValuePair<string, string>(field.Name, field.Value)));
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        SqliteConnection.ClearAllPools();
+    }
+}

@@ -30,13 +30,17 @@ public sealed class StoreFactory : WebApplicationFactory<Program>
 
     public IQueryable<T> Table<T>() where T : Core.BaseEntity => Services.GetRequiredService<INopDataProvider>().GetTable<T>();
 
-    public int Execute(string sql)
+    public int Execute(string sql) => (int)Query(sql, command => command.ExecuteNonQuery());
+
+    public long Scalar(string sql) => Convert.ToInt64(Query(sql, command => command.ExecuteScalar()));
+
+    private object Query(string sql, Func<SqliteCommand, object> run)
     {
         using var connection = new SqliteConnection($"Data Source={DatabasePath}");
         connection.Open();
         using var command = connection.CreateCommand();
         command.CommandText = sql;
-        return command.ExecuteNonQuery();
+        return run(command);
     }
 
     /// <summary>A client whose POSTs carry the antiforgery token of a page it has read.</summary>

@@ -17,6 +17,7 @@ public class KnowledgeEntryValidator : BaseNopValidator<KnowledgeEntryModel>
         // 1–2 or 301+ characters fails Length.
         RuleFor(model => model.Question)
             .NotEmpty()
+            .WithMessageAwait(localizationService.GetResourceAsync("Plugins.Misc.SalesChatbot.Knowledge.Fields.Question.Hint"))
             .Length(3, 300)
             .WithMessageAwait(localizationService.GetResourceAsync("Plugins.Misc.SalesChatbot.Knowledge.Fields.Question.Hint"));
 

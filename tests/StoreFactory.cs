@@ -19,7 +19,11 @@ public sealed class StoreFactory : WebApplicationFactory<Program>
 
     public string DatabasePath { get; }
 
-    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseSetting("StoreDatabase", DatabasePath);
+    /// <summary>Service changes applied after the store's own (e.g. a test HTTP handler for a named client).</summary>
+    public Action<IServiceCollection> TestServices { get; init; }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
+        builder.UseSetting("StoreDatabase", DatabasePath).ConfigureServices(services => TestServices?.Invoke(services));
 
     /// <summary>Runs work with the services of a new scope, as a request would.</summary>
     public async Task<T> WithScopeAsync<T>(Func<IServiceProvider, Task<T>> work)

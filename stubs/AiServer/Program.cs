@@ -116,9 +116,10 @@ static string BestLine(string systemText, string question)
     // A knowledge question that matched is answered with its answer line.
     var index = lines.IndexOf(best);
     if (best.StartsWith("Q: ") && index + 1 < lines.Count && lines[index + 1].StartsWith("A: "))
-        best = lines[index + 1][3..];
+        best = lines[index + 1];
 
-    return best;
+    // An answer line's "A: " label is the context's layout, not part of the reply.
+    return best.StartsWith("A: ") ? best[3..] : best;
 }
 
 // Words used for matching: letters/digits runs of three or more characters, case-insensitive.

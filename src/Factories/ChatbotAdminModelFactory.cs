@@ -69,7 +69,7 @@ public class ChatbotAdminModelFactory
     /// </summary>
     public virtual async Task<Areas.Admin.Models.Configuration.ConfigurationModel> PrepareConfigurationModelAsync(
         Areas.Admin.Models.Configuration.ConfigurationModel model,
-        int storeScope)
+        int storeScope, int usageStoreId)
     {
         model.ActiveStoreScopeConfiguration = storeScope;
 
@@ -106,7 +106,7 @@ public class ChatbotAdminModelFactory
 
         // License status for the configuration card.
         var status = await _licenseService.GetStatusAsync();
-        var (conversationsUsed, conversationsQuota) = await _licenseService.GetTrialConversationUsageAsync(storeScope);
+        var (conversationsUsed, conversationsQuota) = await _licenseService.GetTrialConversationUsageAsync(usageStoreId);
         var (knowledgeUsed, knowledgeQuota) = await _licenseService.GetTrialKnowledgeUsageAsync(storeScope);
         var licenseSettings = await _settingService.LoadSettingAsync<SalesChatbotSettings>(storeScope);
         model.License = new Areas.Admin.Models.Configuration.LicenseStatusModel

@@ -143,7 +143,9 @@ public class SalesChatbotConfigurationController : BasePluginController
 
         // Usage cost is stored in millionths of a dollar. For example, 12_345_678 micro-USD
         // becomes 12.35 USD.
-        var (_, costUsdMicro) = await _usageService.GetAiUsageAsync(storeScope);
+        // Spend (and trial) counters are kept under the real store id, so scope 0 reads the current store's.
+        var usageStoreId = storeScope > 0 ? storeScope : (await _storeContext.GetCurrentStoreAsync()).Id;
+        var (_, costUsdMicro) = await _usageService.GetAiUsageAsync(usageStoreId);
         model.SpendMonthToDateUsd = Math.Round(costUsdMicro / 1_000_000m, 2);
         // A cap of 0 or less shows 0% and avoids a division by zero. Otherwise the percentage is
         // rounded and capped at 100. For example, 12.35 spent against a 50 cap gives 24.7, which
@@ -204,7 +206,7 @@ public class SalesChatbotConfigurationController : BasePluginController
             model.AdminNotificationCooldownMinutes_OverrideForStore = await _settingService.SettingExistsAsync(settings, s => s.AdminNotificationCooldownMinutes, storeScope);
         }
 
-        return await _modelFactory.PrepareConfigurationModelAsync(model, storeScope);
+        return await _modelFactory.PrepareConfigurationModelAsync(model, storeScope, usageStoreId);
     }
 
     [CheckPermission("Misc.SalesChatbot.Manage")]

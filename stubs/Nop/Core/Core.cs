@@ -141,7 +141,6 @@ namespace Nop.Core.Configuration
     /// <summary>A section of the application settings.</summary>
     public interface IConfig
     {
-        string Name => GetType().Name;
     }
 
     public class CommonConfig : IConfig

@@ -139,7 +139,6 @@ namespace Nop.Data
         Task DeleteAsync(TEntity entity, bool publishEvent = true);
         Task DeleteAsync(IList<TEntity> entities, bool publishEvent = true);
         Task<int> DeleteAsync(Expression<Func<TEntity, bool>> predicate);
-        IQueryable<TEntity> Table { get; }
     }
 
     /// <summary>Reads and writes the database directly; a unique-index violation throws.</summary>
@@ -151,8 +150,6 @@ namespace Nop.Data
         {
             _dataProvider = dataProvider;
         }
-
-        public IQueryable<TEntity> Table => _dataProvider.GetTable<TEntity>();
 
         public async Task<TEntity> GetByIdAsync(int? id, Func<ICacheKeyService, CacheKey> getCacheKey = null, bool includeDeleted = true, bool useShortTermCache = false)
         {

@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
-using Nop.Core.Domain.Seo;
 using Nop.Data;
 using Nop.Services.Catalog;
 using Nop.Services.Localization;
@@ -38,13 +37,11 @@ namespace Nop.Web.Controllers
     public class ProductController : BasePublicController
     {
         private readonly IRepository<Product> _productRepository;
-        private readonly IRepository<UrlRecord> _urlRecordRepository;
         private readonly IUrlRecordService _urlRecordService;
 
-        public ProductController(IRepository<Product> productRepository, IRepository<UrlRecord> urlRecordRepository, IUrlRecordService urlRecordService)
+        public ProductController(IRepository<Product> productRepository, IUrlRecordService urlRecordService)
         {
             _productRepository = productRepository;
-            _urlRecordRepository = urlRecordRepository;
             _urlRecordService = urlRecordService;
         }
 

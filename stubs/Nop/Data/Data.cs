@@ -362,7 +362,7 @@ namespace Nop.Data.Migrations
 
     public interface IMigrationManager
     {
-        void ApplyUpMigrations(Assembly assembly, MigrationProcessType migrationProcessType = MigrationProcessType.Installation, bool commitVersionOnly = false);
+        void ApplyUpMigrations(Assembly assembly, MigrationProcessType migrationProcessType = MigrationProcessType.Installation);
         void ApplyDownMigrations(Assembly assembly);
     }
 
@@ -400,7 +400,7 @@ namespace Nop.Data.Migrations
             .Where(migration => migration.Attribute != null)
             .OrderBy(migration => migration.Attribute.Version);
 
-        public void ApplyUpMigrations(Assembly assembly, MigrationProcessType migrationProcessType = MigrationProcessType.Installation, bool commitVersionOnly = false)
+        public void ApplyUpMigrations(Assembly assembly, MigrationProcessType migrationProcessType = MigrationProcessType.Installation)
         {
             using var services = CreateRunnerServices(assembly);
             using var scope = services.CreateScope();
@@ -414,10 +414,7 @@ namespace Nop.Data.Migrations
                 if (versionLoader.VersionInfo.HasAppliedMigration(attribute.Version))
                     continue;
 
-                if (commitVersionOnly)
-                    versionLoader.UpdateVersionInfo(attribute.Version, attribute.Description ?? type.Name);
-                else
-                    runner.ApplyMigrationUp(CreateMigrationInfo(scope.ServiceProvider, type, attribute), useTransaction: false);
+                runner.ApplyMigrationUp(CreateMigrationInfo(scope.ServiceProvider, type, attribute), useTransaction: false);
                 versionLoader.LoadVersionInfo();
             }
         }

@@ -248,7 +248,7 @@ namespace Nop.Web.Framework
         public async Task InstallAsync(PluginDescriptor descriptor)
         {
             _migrationManager.ApplyUpMigrations(descriptor.ReferencedAssembly, MigrationProcessType.Installation);
-            _migrationManager.ApplyUpMigrations(descriptor.ReferencedAssembly, MigrationProcessType.Update, commitVersionOnly: true);
+            _migrationManager.ApplyUpMigrations(descriptor.ReferencedAssembly, MigrationProcessType.Update);
             await _pluginService.CreateInstance<IPlugin>(descriptor, _services).InstallAsync();
             await _installedPluginRepository.InsertAsync(new InstalledPlugin { SystemName = descriptor.SystemName, Version = descriptor.Version });
             await _staticCacheManager.ClearAsync();

@@ -33,7 +33,7 @@ public class HostTests
         var admin = await store.CreateClient().GetStringAsync("/Admin");
 
         Assert.Equal(16, store.Table<ChatbotKnowledgeEntry>().Count());
-        Assert.Equal(6, store.Scalar("SELECT COUNT(*) FROM sqlite_master WHERE type = 'index' AND name LIKE '_X_LS_SCB_%'"));
+        Assert.Equal(6, store.Scalar("SELECT COUNT(*) FROM sqlite_master WHERE type = $type AND name LIKE $name", ("$type", "index"), ("$name", "_X_LS_SCB_%")));
         Assert.Contains(store.Table<Setting>(), setting => setting.Name == "saleschatbotsettings.operationmode");
         Assert.Contains("Misc.SalesChatbot", store.Table<Setting>().First(setting => setting.Name == "widgetsettings.activewidgetsystemnames").Value);
         Assert.Equal("Knowledge base", Resource(store, "Plugins.Misc.SalesChatbot.Menu.Knowledge", 1));
@@ -68,6 +68,30 @@ public class HostTests
     }
 
     [Fact]
+    public async Task Install_over_an_older_versions_leftover_tables_adds_their_missing_columns_and_chat_answers()
+    {
+        using var store = new StoreFactory();
+        var (client, token) = await store.ClientWithTokenAsync();
+        var form = StoreFactory.Form(("systemName", "Misc.SalesChatbot"), ("__RequestVerificationToken", token));
+        await client.PostAsync("/Admin/Home/UninstallPlugin", form);
+        store.Execute("ALTER TABLE LS_SCB_UsageCounter DROP COLUMN AiMessages");
+
+        await client.PostAsync("/Admin/Home/InstallPlugin", form);
+
+        Assert.Equal(1, store.Scalar("SELECT COUNT(*) FROM pragma_table_info('LS_SCB_UsageCounter') WHERE name = $column", ("$column", "AiMessages")));
+        Assert.Equal(System.Net.HttpStatusCode.OK, (await client.GetAsync("/Admin/SalesChatbotConfiguration/Configure")).StatusCode);
+        await store.WithScopeAsync(async services =>
+        {
+            var settingService = services.GetRequiredService<ISettingService>();
+            await settingService.SaveSettingAsync(new SalesChatbotSettings { Enabled = true }, settings => settings.Enabled);
+            return 0;
+        });
+        var chat = (await store.ClientWithTokenAsync("/")).Client;
+        var reply = await chat.PostAsync("/saleschatbot/message", StoreFactory.Form(("conversationGuid", ""), ("text", "Do you ship?")));
+        Assert.Contains("Yes, we ship", await reply.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task A_newer_version_runs_the_update_migrations_and_update()
     {
         var path = Path.Combine(Path.GetTempPath(), $"scb-update-{Guid.NewGuid():N}.db");
@@ -75,17 +99,19 @@ public class HostTests
         {
             older.CreateClient();
             older.Execute("ALTER TABLE LS_SCB_UsageCounter DROP COLUMN AiMessages");
-            older.Execute("DELETE FROM VersionInfo WHERE Description LIKE '%AI usage%' OR Description LIKE '%operation mode%'");
-            older.Execute("UPDATE InstalledPlugin SET Version = '1.0.0'");
-            older.Execute("DELETE FROM Setting WHERE Name = 'saleschatbotsettings.operationmode'");
-            older.Execute("INSERT INTO Setting (Name, Value, StoreId) VALUES ('saleschatbotsettings.aienabled', 'True', 0), ('saleschatbotsettings.licenseenforcementenabled', 'True', 0)");
-            older.Execute("INSERT INTO LocaleStringResource (LanguageId, ResourceName, ResourceValue) VALUES (1, 'Plugins.Misc.SalesChatbot.Fields.AiEnabled', 'AI')");
+            older.Execute("DELETE FROM VersionInfo WHERE Description LIKE $usage OR Description LIKE $mode", ("$usage", "%AI usage%"), ("$mode", "%operation mode%"));
+            older.Execute("UPDATE InstalledPlugin SET Version = $version", ("$version", "1.0.0"));
+            older.Execute("DELETE FROM Setting WHERE Name = $name", ("$name", "saleschatbotsettings.operationmode"));
+            older.Execute("INSERT INTO Setting (Name, Value, StoreId) VALUES ($ai, $true, $storeId), ($enforcement, $true, $storeId)",
+                ("$ai", "saleschatbotsettings.aienabled"), ("$enforcement", "saleschatbotsettings.licenseenforcementenabled"), ("$true", "True"), ("$storeId", 0));
+            older.Execute("INSERT INTO LocaleStringResource (LanguageId, ResourceName, ResourceValue) VALUES ($languageId, $name, $value)",
+                ("$languageId", 1), ("$name", "Plugins.Misc.SalesChatbot.Fields.AiEnabled"), ("$value", "AI"));
         }
 
         using var updated = new StoreFactory(path);
         updated.CreateClient();
 
-        Assert.Equal(1, updated.Scalar("SELECT COUNT(*) FROM pragma_table_info('LS_SCB_UsageCounter') WHERE name = 'AiMessages'"));
+        Assert.Equal(1, updated.Scalar("SELECT COUNT(*) FROM pragma_table_info('LS_SCB_UsageCounter') WHERE name = $column", ("$column", "AiMessages")));
         var settings = updated.Table<Setting>().Where(setting => setting.Name.StartsWith("saleschatbotsettings.")).ToList();
         Assert.Equal("1", settings.Single(setting => setting.Name == "saleschatbotsettings.operationmode").Value);
         Assert.DoesNotContain(settings, setting => setting.Name is "saleschatbotsettings.aienabled" or "saleschatbotsettings.licenseenforcementenabled");
@@ -98,7 +124,7 @@ public class HostTests
     {
         using var store = new StoreFactory();
         var client = store.CreateClient();
-        store.Execute("UPDATE PermissionRecord SET CustomerRoleNames = '' WHERE SystemName = 'Misc.SalesChatbot.ViewConversations'");
+        store.Execute("UPDATE PermissionRecord SET CustomerRoleNames = $roles WHERE SystemName = $name", ("$roles", ""), ("$name", "Misc.SalesChatbot.ViewConversations"));
 
         var admin = await client.GetStringAsync("/Admin");
         Assert.Contains(">Configuration</a>", admin);
@@ -151,6 +177,6 @@ public class HostTests
         Assert.NotEmpty(settings.OnlineValidationLastAttemptAtUtc);
         Assert.Equal("unavailable", settings.OnlineValidationLastError);
         Assert.Empty(settings.OnlineValidationResponse);
-        Assert.Equal(System.Net.HttpStatusCode.OK, (await client.GetAsync("/")).StatusCode);
+        Assert.Contains("Free trial.", await client.GetStringAsync("/Admin/SalesChatbotConfiguration/Configure"));
     }
 }

@@ -34,7 +34,7 @@ public class KnowledgeTests
     {
         using var store = new StoreFactory();
         var (client, _) = await store.ClientWithTokenAsync();
-        store.Execute("UPDATE LS_SCB_KnowledgeEntry SET Active = 0 WHERE LanguageId = 2"); // 8 active: room under the trial's 10
+        store.Execute("UPDATE LS_SCB_KnowledgeEntry SET Active = $active WHERE LanguageId = $languageId", ("$active", false), ("$languageId", 2)); // 8 active: room under the trial's 10
 
         var response = await client.PostAsync(Url + "Create", Entry(GiftQuestion, "<p>Yes, it is free.</p>", true,
             ("Keywords", " wrapping, gift ,Gift,"), ("CategoryId", "60"), ("LanguageId", "0"), ("DisplayOrder", "2"), ("save-continue", ""),
@@ -83,7 +83,7 @@ public class KnowledgeTests
     {
         using var store = new StoreFactory();
         var (client, _) = await store.ClientWithTokenAsync();
-        store.Execute("UPDATE LS_SCB_KnowledgeEntry SET Active = 0 WHERE Id > 10"); // exactly 10 active
+        store.Execute("UPDATE LS_SCB_KnowledgeEntry SET Active = $active WHERE Id > $id", ("$active", false), ("$id", 10)); // exactly 10 active
 
         var response = await client.PostAsync(Url + "Create", Entry(GiftQuestion, "<p>Yes.</p>", true, ("save", "")));
         Assert.Equal(Url + "List", response.Headers.Location?.OriginalString);

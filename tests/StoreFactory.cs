@@ -34,16 +34,20 @@ public sealed class StoreFactory : WebApplicationFactory<Program>
 
     public IQueryable<T> Table<T>() where T : Core.BaseEntity => Services.GetRequiredService<INopDataProvider>().GetTable<T>();
 
-    public int Execute(string sql) => (int)Query(sql, command => command.ExecuteNonQuery());
+    public int Execute(string sql, params (string Name, object Value)[] parameters) =>
+        (int)Query(sql, parameters, command => command.ExecuteNonQuery());
 
-    public long Scalar(string sql) => Convert.ToInt64(Query(sql, command => command.ExecuteScalar()));
+    public long Scalar(string sql, params (string Name, object Value)[] parameters) =>
+        Convert.ToInt64(Query(sql, parameters, command => command.ExecuteScalar()));
 
-    private object Query(string sql, Func<SqliteCommand, object> run)
+    private object Query(string sql, (string Name, object Value)[] parameters, Func<SqliteCommand, object> run)
     {
         using var connection = new SqliteConnection($"Data Source={DatabasePath}");
         connection.Open();
         using var command = connection.CreateCommand();
         command.CommandText = sql;
+        foreach (var (name, value) in parameters)
+            command.Parameters.AddWithValue(name, value);
         return run(command);
     }
 

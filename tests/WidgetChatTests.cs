@@ -158,7 +158,7 @@ public class WidgetChatTests
         Assert.True(full.GetProperty("reply").GetProperty("offerLead").GetBoolean());
 
         // Past the session timeout the conversation is not resumed: history is gone and a new one starts.
-        store.Execute("UPDATE LS_SCB_Conversation SET LastMessageOnUtc = datetime('now', '-31 minutes')");
+        store.Execute("UPDATE LS_SCB_Conversation SET LastMessageOnUtc = datetime('now', $age)", ("$age", "-31 minutes"));
         Assert.Empty((await Post(client, "init", ("conversationGuid", guid))).GetProperty("messages").EnumerateArray());
         var fresh = await Say(client, "Do you ship?", guid);
         Assert.NotEqual(guid, fresh.GetProperty("conversationGuid").GetString());
@@ -206,7 +206,7 @@ public class WidgetChatTests
         Assert.Equal(thanks, (await Post(client, "lead", Lead("Ann", "ann@example.com"))).GetProperty("message").GetString());
         Assert.Empty(store.Table<ChatbotLead>());
 
-        store.Execute("UPDATE LS_SCB_Conversation SET CreatedOnUtc = datetime('now', '-1 minutes')");
+        store.Execute("UPDATE LS_SCB_Conversation SET CreatedOnUtc = datetime('now', $age)", ("$age", "-1 minutes"));
         Assert.Equal(thanks, (await Post(client, "lead", Lead("Ann", "ann@example.com"))).GetProperty("message").GetString());
         var lead = store.Table<ChatbotLead>().Single();
         var conversation = store.Table<ChatbotConversation>().Single();
@@ -216,8 +216,11 @@ public class WidgetChatTests
         Assert.Equal(("store@example.test", "[Example Store] New lead from the chat: Ann"), (email.To, email.Subject));
         Assert.Contains("ann@example.com", email.Body);
 
+        // With lead capture off, init says so, the endpoint refuses and the widget's script offers no lead button.
         await Set(store, settings => settings.LeadCaptureEnabled = false);
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync("/saleschatbot/lead", StoreFactory.Form(Lead("Ann", "ann@example.com")))).StatusCode);
+        Assert.False((await Post(client, "init", ("conversationGuid", guid))).GetProperty("leadCapture").GetBoolean());
+        Assert.Contains("if (leadCapture) chip(bar, button.label, openLead);", await client.GetStringAsync("/"));
     }
 
     [Fact]

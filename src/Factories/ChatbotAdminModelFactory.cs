@@ -69,7 +69,8 @@ public class ChatbotAdminModelFactory
     /// </summary>
     public virtual async Task<Areas.Admin.Models.Configuration.ConfigurationModel> PrepareConfigurationModelAsync(
         Areas.Admin.Models.Configuration.ConfigurationModel model,
-        int storeScope, int usageStoreId)
+        int storeScope,
+        int usageStoreId)
     {
         model.ActiveStoreScopeConfiguration = storeScope;
 

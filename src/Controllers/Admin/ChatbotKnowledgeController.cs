@@ -357,7 +357,7 @@ public class ChatbotKnowledgeController : BasePluginController
             var language = await _workContext.GetWorkingLanguageAsync();
             var result = await _engineService.PreviewAiAsync(text ?? string.Empty, store.Id, language.Id);
 
-            // Every outcome other than Answered maps to its own resource key,
+            // Every outcome other than Success maps to its own resource key,
             // Knowledge.Tester.Ai.{Outcome}.
             if (result.Outcome != Services.Ai.ChatbotAiOutcome.Success)
             {

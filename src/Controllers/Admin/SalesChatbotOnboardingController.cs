@@ -61,7 +61,8 @@ public class SalesChatbotOnboardingController : BasePluginController
         // With no store selected the scope is 0; the status (trial counters included, kept under
         // the real store id) is then read for the current store.
         var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-        var setupStatus = await _setupStatusService.GetSetupStatusAsync(storeScope > 0 ? storeScope : (await _storeContext.GetCurrentStoreAsync()).Id);
+        var setupStatus = await _setupStatusService.GetSetupStatusAsync(
+            storeScope > 0 ? storeScope : (await _storeContext.GetCurrentStoreAsync()).Id);
 
         // The URLs are built here because the factory has no request context; they are non-null
         // only while those admin routes exist.

@@ -74,21 +74,15 @@ app.MapPost("/v1/chat/completions", async (HttpRequest request) =>
 
     return Results.Json(new JsonObject
     {
-        ["id"] = "chatcmpl-" + Guid.NewGuid().ToString("N"),
-        ["object"] = "chat.completion",
-        ["created"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-        ["model"] = TextOf(body["model"]),
         ["choices"] = new JsonArray(new JsonObject
         {
-            ["index"] = 0,
-            ["message"] = new JsonObject { ["role"] = "assistant", ["content"] = answer },
+            ["message"] = new JsonObject { ["content"] = answer },
             ["finish_reason"] = cut ? "length" : "stop"
         }),
         ["usage"] = new JsonObject
         {
             ["prompt_tokens"] = promptTokens,
-            ["completion_tokens"] = completionTokens,
-            ["total_tokens"] = promptTokens + completionTokens
+            ["completion_tokens"] = completionTokens
         }
     });
 });

@@ -15,10 +15,7 @@ namespace Nop.Core
 
     public interface IPagedList<T> : IList<T>
     {
-        int PageIndex { get; }
-        int PageSize { get; }
         int TotalCount { get; }
-        int TotalPages { get; }
     }
 
     /// <summary>One page of a list, with the total count of the whole list.</summary>
@@ -27,17 +24,11 @@ namespace Nop.Core
         public PagedList(IList<T> source, int pageIndex, int pageSize, int? totalCount = null)
         {
             pageSize = Math.Max(pageSize, 1);
-            PageIndex = Math.Max(pageIndex, 0);
-            PageSize = pageSize;
             TotalCount = totalCount ?? source.Count;
-            TotalPages = (int)Math.Ceiling(TotalCount / (double)pageSize);
-            AddRange(totalCount.HasValue ? source : source.Skip(PageIndex * pageSize).Take(pageSize));
+            AddRange(totalCount.HasValue ? source : source.Skip(Math.Max(pageIndex, 0) * pageSize).Take(pageSize));
         }
 
-        public int PageIndex { get; }
-        public int PageSize { get; }
         public int TotalCount { get; }
-        public int TotalPages { get; }
     }
 
     public interface IStoreContext

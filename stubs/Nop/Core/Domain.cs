@@ -74,9 +74,6 @@ namespace Nop.Core.Domain.ScheduleTasks
         public DateTime? LastEnabledUtc { get; set; }
         public bool Enabled { get; set; }
         public bool StopOnError { get; set; }
-        public DateTime? LastStartUtc { get; set; }
-        public DateTime? LastEndUtc { get; set; }
-        public DateTime? LastSuccessUtc { get; set; }
     }
 }
 
@@ -207,20 +204,7 @@ namespace Nop.Core.Domain.Messages
         public string Subject { get; set; }
         public string Body { get; set; }
         public DateTime CreatedOnUtc { get; set; }
-        public DateTime? SentOnUtc { get; set; }
         public int EmailAccountId { get; set; }
-    }
-}
-
-namespace Nop.Core.Domain.Seo
-{
-    public class UrlRecord : BaseEntity
-    {
-        public int EntityId { get; set; }
-        public string EntityName { get; set; }
-        public string Slug { get; set; }
-        public bool IsActive { get; set; }
-        public int LanguageId { get; set; }
     }
 }
 

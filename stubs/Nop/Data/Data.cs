@@ -29,7 +29,6 @@ namespace Nop.Data
         DataConnection CreateDataConnection();
         IQueryable<TEntity> GetTable<TEntity>() where TEntity : BaseEntity;
         TEntity InsertEntity<TEntity>(TEntity entity) where TEntity : BaseEntity;
-        void UpdateEntity<TEntity>(TEntity entity) where TEntity : BaseEntity;
         void DeleteEntity<TEntity>(TEntity entity) where TEntity : BaseEntity;
         void CreateTable<TEntity>() where TEntity : BaseEntity;
     }
@@ -58,12 +57,6 @@ namespace Nop.Data
             using var db = CreateDataConnection();
             entity.Id = db.InsertWithInt32Identity(entity);
             return entity;
-        }
-
-        public void UpdateEntity<TEntity>(TEntity entity) where TEntity : BaseEntity
-        {
-            using var db = CreateDataConnection();
-            db.Update(entity);
         }
 
         public void DeleteEntity<TEntity>(TEntity entity) where TEntity : BaseEntity
@@ -131,13 +124,13 @@ namespace Nop.Data
 
     public interface IRepository<TEntity> where TEntity : BaseEntity
     {
-        Task<TEntity> GetByIdAsync(int? id, Func<ICacheKeyService, CacheKey> getCacheKey = null, bool includeDeleted = true, bool useShortTermCache = false);
-        Task<IList<TEntity>> GetAllAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null, Func<ICacheKeyService, CacheKey> getCacheKey = null, bool includeDeleted = true);
-        Task<IPagedList<TEntity>> GetAllPagedAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null, int pageIndex = 0, int pageSize = int.MaxValue, bool getOnlyTotalCount = false, bool includeDeleted = true);
-        Task InsertAsync(TEntity entity, bool publishEvent = true);
-        Task UpdateAsync(TEntity entity, bool publishEvent = true);
-        Task DeleteAsync(TEntity entity, bool publishEvent = true);
-        Task DeleteAsync(IList<TEntity> entities, bool publishEvent = true);
+        Task<TEntity> GetByIdAsync(int? id, Func<ICacheKeyService, CacheKey> getCacheKey = null, bool useShortTermCache = false);
+        Task<IList<TEntity>> GetAllAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null, Func<ICacheKeyService, CacheKey> getCacheKey = null);
+        Task<IPagedList<TEntity>> GetAllPagedAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null, int pageIndex = 0, int pageSize = int.MaxValue);
+        Task InsertAsync(TEntity entity);
+        Task UpdateAsync(TEntity entity);
+        Task DeleteAsync(TEntity entity);
+        Task DeleteAsync(IList<TEntity> entities);
         Task<int> DeleteAsync(Expression<Func<TEntity, bool>> predicate);
     }
 
@@ -151,7 +144,7 @@ namespace Nop.Data
             _dataProvider = dataProvider;
         }
 
-        public async Task<TEntity> GetByIdAsync(int? id, Func<ICacheKeyService, CacheKey> getCacheKey = null, bool includeDeleted = true, bool useShortTermCache = false)
+        public async Task<TEntity> GetByIdAsync(int? id, Func<ICacheKeyService, CacheKey> getCacheKey = null, bool useShortTermCache = false)
         {
             if (!id.HasValue || id.Value == 0)
                 return null;
@@ -160,14 +153,14 @@ namespace Nop.Data
             return (await AsyncExtensions.ToListAsync(db.GetTable<TEntity>().Where(entity => entity.Id == id.Value))).FirstOrDefault();
         }
 
-        public async Task<IList<TEntity>> GetAllAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null, Func<ICacheKeyService, CacheKey> getCacheKey = null, bool includeDeleted = true)
+        public async Task<IList<TEntity>> GetAllAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null, Func<ICacheKeyService, CacheKey> getCacheKey = null)
         {
             using var db = _dataProvider.CreateDataConnection();
             IQueryable<TEntity> query = db.GetTable<TEntity>();
             return await AsyncExtensions.ToListAsync(func?.Invoke(query) ?? query);
         }
 
-        public async Task<IPagedList<TEntity>> GetAllPagedAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null, int pageIndex = 0, int pageSize = int.MaxValue, bool getOnlyTotalCount = false, bool includeDeleted = true)
+        public async Task<IPagedList<TEntity>> GetAllPagedAsync(Func<IQueryable<TEntity>, IQueryable<TEntity>> func = null, int pageIndex = 0, int pageSize = int.MaxValue)
         {
             using var db = _dataProvider.CreateDataConnection();
             IQueryable<TEntity> query = db.GetTable<TEntity>();
@@ -175,35 +168,33 @@ namespace Nop.Data
 
             var count = query.Count();
             pageSize = Math.Max(pageSize, 1);
-            var items = getOnlyTotalCount
-                ? new List<TEntity>()
-                : await AsyncExtensions.ToListAsync(query.Skip(Math.Max(pageIndex, 0) * pageSize).Take(pageSize));
+            var items = await AsyncExtensions.ToListAsync(query.Skip(Math.Max(pageIndex, 0) * pageSize).Take(pageSize));
 
             return new PagedList<TEntity>(items, pageIndex, pageSize, count);
         }
 
-        public async Task InsertAsync(TEntity entity, bool publishEvent = true)
+        public async Task InsertAsync(TEntity entity)
         {
             ArgumentNullException.ThrowIfNull(entity);
             using var db = _dataProvider.CreateDataConnection();
             entity.Id = await db.InsertWithInt32IdentityAsync(entity);
         }
 
-        public async Task UpdateAsync(TEntity entity, bool publishEvent = true)
+        public async Task UpdateAsync(TEntity entity)
         {
             ArgumentNullException.ThrowIfNull(entity);
             using var db = _dataProvider.CreateDataConnection();
             await db.UpdateAsync(entity);
         }
 
-        public async Task DeleteAsync(TEntity entity, bool publishEvent = true)
+        public async Task DeleteAsync(TEntity entity)
         {
             ArgumentNullException.ThrowIfNull(entity);
             using var db = _dataProvider.CreateDataConnection();
             await db.DeleteAsync(entity);
         }
 
-        public async Task DeleteAsync(IList<TEntity> entities, bool publishEvent = true)
+        public async Task DeleteAsync(IList<TEntity> entities)
         {
             ArgumentNullException.ThrowIfNull(entities);
             var ids = entities.Select(entity => entity.Id).ToList();

@@ -23,7 +23,6 @@ using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Plugins;
 using Nop.Core.Domain.ScheduleTasks;
 using Nop.Core.Domain.Security;
-using Nop.Core.Domain.Seo;
 using Nop.Core.Domain.Stores;
 using Nop.Core.Domain.Topics;
 using Nop.Core.Infrastructure;
@@ -207,7 +206,6 @@ namespace Nop.Web.Framework
             dataProvider.CreateTable<Currency>();
             dataProvider.CreateTable<EmailAccount>();
             dataProvider.CreateTable<QueuedEmail>();
-            dataProvider.CreateTable<UrlRecord>();
             dataProvider.CreateTable<PermissionRecord>();
             dataProvider.CreateTable<Log>();
             dataProvider.CreateTable<InstalledPlugin>();

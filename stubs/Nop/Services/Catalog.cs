@@ -7,7 +7,6 @@ using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Media;
-using Nop.Core.Domain.Seo;
 using Nop.Core.Domain.Stores;
 using Nop.Core.Domain.Topics;
 using Nop.Data;
@@ -236,33 +235,16 @@ namespace Nop.Services.Seo
         Task<string> GetSeNameAsync<T>(T entity, int? languageId = null, bool returnDefaultValue = true, bool ensureTwoPublishedLanguages = true) where T : BaseEntity;
     }
 
-    /// <summary>The active slug of an entity; with none stored, one made from its name.</summary>
+    /// <summary>An entity's slug, made from its name.</summary>
     public partial class UrlRecordService : IUrlRecordService
     {
-        private readonly IRepository<UrlRecord> _urlRecordRepository;
-
-        public UrlRecordService(IRepository<UrlRecord> urlRecordRepository)
-        {
-            _urlRecordRepository = urlRecordRepository;
-        }
-
         [GeneratedRegex("[^a-z0-9]+")]
         private static partial Regex NotSlugCharacters();
 
         public static string MakeSlug(string name) => NotSlugCharacters().Replace((name ?? string.Empty).ToLowerInvariant(), "-").Trim('-');
 
-        public async Task<string> GetSeNameAsync<T>(T entity, int? languageId = null, bool returnDefaultValue = true, bool ensureTwoPublishedLanguages = true) where T : BaseEntity
-        {
-            var entityName = typeof(T).Name;
-            var records = await _urlRecordRepository.GetAllAsync(query => query.Where(record => record.EntityId == entity.Id
-                && record.EntityName == entityName && record.IsActive));
-            var record = records.FirstOrDefault(record => languageId.HasValue && record.LanguageId == languageId.Value)
-                ?? records.FirstOrDefault(record => record.LanguageId == 0);
-            if (record is not null)
-                return record.Slug;
-
-            return returnDefaultValue ? MakeSlug(entity.GetType().GetProperty("Name")?.GetValue(entity) as string ?? entity.Id.ToString()) : string.Empty;
-        }
+        public Task<string> GetSeNameAsync<T>(T entity, int? languageId = null, bool returnDefaultValue = true, bool ensureTwoPublishedLanguages = true) where T : BaseEntity =>
+            Task.FromResult(returnDefaultValue ? MakeSlug(entity.GetType().GetProperty("Name")?.GetValue(entity) as string ?? entity.Id.ToString()) : string.Empty);
     }
 }
 

@@ -286,7 +286,7 @@ namespace Nop.Services.ScheduleTasks
         public async Task DeleteTaskAsync(ScheduleTask task) => await _taskRepository.DeleteAsync(task);
     }
 
-    /// <summary>Runs a task now: resolves its Type in a new scope and calls ExecuteAsync, recording the times.</summary>
+    /// <summary>Runs a task now: resolves its Type in a new scope and calls ExecuteAsync.</summary>
     public class ScheduleTaskRunner
     {
         private readonly IServiceScopeFactory _scopeFactory;
@@ -299,15 +299,9 @@ namespace Nop.Services.ScheduleTasks
         public async Task ExecuteAsync(ScheduleTask task)
         {
             using var scope = _scopeFactory.CreateScope();
-            var taskService = scope.ServiceProvider.GetRequiredService<IScheduleTaskService>();
             var type = Type.GetType(task.Type, throwOnError: true)!;
             var instance = (IScheduleTask)ActivatorUtilities.CreateInstance(scope.ServiceProvider, type);
-
-            task.LastStartUtc = DateTime.UtcNow;
-            await taskService.UpdateTaskAsync(task);
             await instance.ExecuteAsync();
-            task.LastEndUtc = task.LastSuccessUtc = DateTime.UtcNow;
-            await taskService.UpdateTaskAsync(task);
         }
     }
 }
@@ -339,9 +333,6 @@ namespace Nop.Services.Plugins
         public string FriendlyName { get; set; }
         public string SystemName { get; set; }
         public string Version { get; set; }
-        public string Author { get; set; }
-        public string Description { get; set; }
-        public string FileName { get; set; }
         public bool Installed { get; set; }
         public string InstalledVersion { get; set; }
 

@@ -114,7 +114,6 @@ namespace Nop.Web.Framework.Models
 {
     public record BaseNopModel
     {
-        public Dictionary<string, string> CustomProperties { get; set; } = new();
     }
 
     public record BaseNopEntityModel : BaseNopModel
@@ -130,15 +129,11 @@ namespace Nop.Web.Framework.Models
         public int Length { get; set; } = 15;
         public int Page => Start / Math.Max(Length, 1) + 1;
         public int PageSize => Math.Max(Length, 1);
-        public string AvailablePageSizes { get; set; }
 
-        public void SetGridPageSize() => SetGridPageSize(15, "15,50,100");
-
-        public void SetGridPageSize(int pageSize, string availablePageSizes = null)
+        public void SetGridPageSize()
         {
             Start = 0;
-            Length = pageSize;
-            AvailablePageSizes = availablePageSizes;
+            Length = 15;
         }
     }
 

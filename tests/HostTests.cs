@@ -45,7 +45,7 @@ public class HostTests
     }
 
     [Fact]
-    public async Task Uninstall_removes_the_plugins_data_and_install_brings_it_back()
+    public async Task Uninstall_removes_the_plugins_data_and_install_over_an_older_versions_leftover_table_brings_it_back()
     {
         using var store = new StoreFactory();
         var (client, token) = await store.ClientWithTokenAsync();
@@ -60,30 +60,18 @@ public class HostTests
         Assert.Empty(store.Table<PermissionRecord>().Where(record => record.SystemName.StartsWith("Misc.SalesChatbot.")).ToList());
         Assert.Empty(store.Table<InstalledPlugin>().ToList());
 
+        // The kept table as an older version left it, without the AI message counter.
+        store.Execute("ALTER TABLE LS_SCB_UsageCounter DROP COLUMN AiMessages");
         await client.PostAsync("/Admin/Home/InstallPlugin", form);
         Assert.Contains(">Knowledge base</a>", await client.GetStringAsync("/Admin"));
         Assert.Equal("Base de conocimiento", Resource(store, "Plugins.Misc.SalesChatbot.Menu.Knowledge", 2));
         Assert.Equal(2, store.Table<ScheduleTask>().Count());
         Assert.Equal(16, store.Table<ChatbotKnowledgeEntry>().Count());
-    }
-
-    [Fact]
-    public async Task Install_over_an_older_versions_leftover_tables_adds_their_missing_columns_and_chat_answers()
-    {
-        using var store = new StoreFactory();
-        var (client, token) = await store.ClientWithTokenAsync();
-        var form = StoreFactory.Form(("systemName", "Misc.SalesChatbot"), ("__RequestVerificationToken", token));
-        await client.PostAsync("/Admin/Home/UninstallPlugin", form);
-        store.Execute("ALTER TABLE LS_SCB_UsageCounter DROP COLUMN AiMessages");
-
-        await client.PostAsync("/Admin/Home/InstallPlugin", form);
-
         Assert.Equal(1, store.Scalar("SELECT COUNT(*) FROM pragma_table_info('LS_SCB_UsageCounter') WHERE name = $column", ("$column", "AiMessages")));
         Assert.Equal(System.Net.HttpStatusCode.OK, (await client.GetAsync("/Admin/SalesChatbotConfiguration/Configure")).StatusCode);
         await store.WithScopeAsync(async services =>
         {
-            var settingService = services.GetRequiredService<ISettingService>();
-            await settingService.SaveSettingAsync(new SalesChatbotSettings { Enabled = true }, settings => settings.Enabled);
+            await services.GetRequiredService<ISettingService>().SaveSettingAsync(new SalesChatbotSettings { Enabled = true }, settings => settings.Enabled);
             return 0;
         });
         var chat = (await store.ClientWithTokenAsync("/")).Client;

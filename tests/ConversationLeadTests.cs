@@ -56,6 +56,13 @@ public class ConversationLeadTests
         Assert.Contains("&lt;u&gt;AI says hi&lt;/u&gt;", page);
         Assert.Contains("1000 in / 1000 out tokens", page);
 
+        // Viewing conversations is no right to delete them.
+        store.Execute("UPDATE PermissionRecord SET CustomerRoleNames = $roles WHERE SystemName = $name", ("$roles", ""), ("$name", "Misc.SalesChatbot.Manage"));
+        var refused = await client.PostAsync("/Admin/ChatbotConversation/Delete", StoreFactory.Form(("id", conversation.Id.ToString()), ("__RequestVerificationToken", token)));
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        Assert.Single(store.Table<ChatbotConversation>().ToList());
+        store.Execute("UPDATE PermissionRecord SET CustomerRoleNames = $roles WHERE SystemName = $name", ("$roles", "Administrators"), ("$name", "Misc.SalesChatbot.Manage"));
+
         var deleted = await client.PostAsync("/Admin/ChatbotConversation/Delete", StoreFactory.Form(("id", conversation.Id.ToString()), ("__RequestVerificationToken", token)));
         Assert.Equal(HttpStatusCode.Redirect, deleted.StatusCode);
         Assert.Empty(store.Table<ChatbotConversation>().ToList());

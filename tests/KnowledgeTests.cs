@@ -105,9 +105,11 @@ public class KnowledgeTests
     {
         using var store = new StoreFactory();
         var (client, token) = await store.ClientWithTokenAsync();
+        store.Execute("UPDATE LS_SCB_KnowledgeEntry SET LinkedProductId = $id, LinkedCategoryId = $id, LinkedTopicId = $id WHERE Id = $id", ("$id", 1));
         var before = store.Table<ChatbotKnowledgeEntry>().OrderBy(entry => entry.Id).ToList();
         static object Columns(ChatbotKnowledgeEntry entry) => (entry.Id, entry.Question, entry.KeywordsJson, entry.SynonymsJson, entry.CategoryId,
-            entry.LanguageId, entry.Active, entry.DisplayOrder, JsonSerializer.Serialize(ChatbotEngineService.ParseButtons(entry.ButtonsJson)));
+            entry.LanguageId, entry.Active, entry.DisplayOrder, JsonSerializer.Serialize(ChatbotEngineService.ParseButtons(entry.ButtonsJson)),
+            entry.LinkedProductId, entry.LinkedCategoryId, entry.LinkedTopicId);
 
         var csv = await client.GetStringAsync(Url + "ExportCsv");
         csv = csv.Replace("Our online store is open 24/7", "We are open day and night") + "A question without answer,,x|y,,General,en,true,1\n";
@@ -134,6 +136,10 @@ public class KnowledgeTests
             (known.GetProperty("success").GetBoolean(), known.GetProperty("message").GetString(), known.GetProperty("bandLabel").GetString(),
              known.GetProperty("score").GetInt32(), known.GetProperty("matchedQuestion").GetString()));
         Assert.StartsWith("<p>You can see every payment method", known.GetProperty("answerHtml").GetString());
+
+        // A plural in "es" meets its singular that ends in "e".
+        var plural = await PostJsonAsync(client, "Test", ("text", "exchanges"));
+        Assert.Equal(("Auto", "Can I return or exchange a product?"), (plural.GetProperty("message").GetString(), plural.GetProperty("matchedQuestion").GetString()));
 
         var unknown = await PostJsonAsync(client, "Test", ("text", "zebra quantum"));
         Assert.Equal(("Fallback", 0), (unknown.GetProperty("message").GetString(), unknown.GetProperty("score").GetInt32()));

@@ -108,7 +108,11 @@ public static class ChatbotTextNormalizer
         if (string.Equals(token, keyword, StringComparison.Ordinal))
             return true;
 
-        return PluralRoot(token).Equals(PluralRoot(keyword), StringComparison.Ordinal);
+        // "shoes" loses "es" while "shoe" keeps its "e", so an "es" plural also meets the word it
+        // gives with only the "s" dropped.
+        return PluralRoot(token).Equals(PluralRoot(keyword), StringComparison.Ordinal)
+            || token.Length >= 5 && token.EndsWith("es", StringComparison.Ordinal) && token[..^1] == keyword
+            || keyword.Length >= 5 && keyword.EndsWith("es", StringComparison.Ordinal) && keyword[..^1] == token;
     }
 
     private static string PluralRoot(string word)

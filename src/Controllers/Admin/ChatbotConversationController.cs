@@ -87,7 +87,7 @@ public class ChatbotConversationController : BasePluginController
     }
 
     [HttpPost]
-    [CheckPermission("Misc.SalesChatbot.ViewConversations")]
+    [CheckPermission("Misc.SalesChatbot.Manage")]
     public async Task<IActionResult> Delete(int id)
     {
         var conversation = await _conversationService.GetByIdAsync(id);

@@ -409,9 +409,9 @@ public class ChatbotKnowledgeController : BasePluginController
                 ChatbotCsv.Escape(entry.LanguageId > 0 && languages.TryGetValue(entry.LanguageId, out var code) ? code : string.Empty),
                 entry.Active ? "true" : "false",
                 entry.DisplayOrder.ToString(),
-                string.Empty,
-                string.Empty,
-                string.Empty,
+                ChatbotCsv.Escape((await _productService.GetProductByIdAsync(entry.LinkedProductId))?.Sku ?? string.Empty),
+                ChatbotCsv.Escape((await _categoryService.GetCategoryByIdAsync(entry.LinkedCategoryId))?.Name ?? string.Empty),
+                ChatbotCsv.Escape((await _topicService.GetTopicByIdAsync(entry.LinkedTopicId))?.SystemName ?? string.Empty),
                 ChatbotCsv.Escape(entry.ButtonsJson ?? string.Empty));
             builder.AppendLine();
         }

@@ -73,7 +73,7 @@ public class ChatbotLeadController : BasePluginController
     }
 
     [HttpPost]
-    [CheckPermission("Misc.SalesChatbot.ViewConversations")]
+    [CheckPermission("Misc.SalesChatbot.Manage")]
     public async Task<IActionResult> Delete(int id)
     {
         var lead = await _leadService.GetLeadByIdAsync(id);

@@ -22,6 +22,8 @@ namespace Nop.Services.Catalog
             bool searchSku = true, bool searchProductTags = false, int languageId = 0);
 
         Task<Product> GetProductBySkuAsync(string sku);
+
+        Task<Product> GetProductByIdAsync(int productId);
     }
 
     /// <summary>Published, not deleted products; keywords match the name (and short description when asked) or equal the SKU / part number.</summary>
@@ -81,11 +83,15 @@ namespace Nop.Services.Catalog
             sku = sku.Trim();
             return (await _productRepository.GetAllAsync(query => query.Where(product => !product.Deleted && product.Sku == sku))).FirstOrDefault();
         }
+
+        public async Task<Product> GetProductByIdAsync(int productId) => await _productRepository.GetByIdAsync(productId);
     }
 
     public interface ICategoryService
     {
         Task<IPagedList<Category>> GetAllCategoriesAsync(string categoryName, int storeId = 0, int pageIndex = 0, int pageSize = int.MaxValue, bool showHidden = false);
+
+        Task<Category> GetCategoryByIdAsync(int categoryId);
     }
 
     public class CategoryService : ICategoryService
@@ -105,6 +111,8 @@ namespace Nop.Services.Catalog
                     query = query.Where(category => category.Name.Contains(categoryName));
                 return query.OrderBy(category => category.DisplayOrder).ThenBy(category => category.Id);
             }, pageIndex, pageSize);
+
+        public async Task<Category> GetCategoryByIdAsync(int categoryId) => await _categoryRepository.GetByIdAsync(categoryId);
     }
 
     public interface IPriceCalculationService
@@ -253,6 +261,8 @@ namespace Nop.Services.Topics
     public interface ITopicService
     {
         Task<Topic> GetTopicBySystemNameAsync(string systemName, int storeId = 0, bool showHidden = false);
+
+        Task<Topic> GetTopicByIdAsync(int topicId);
     }
 
     public class TopicService : ITopicService
@@ -268,6 +278,8 @@ namespace Nop.Services.Topics
             string.IsNullOrEmpty(systemName)
                 ? null
                 : (await _topicRepository.GetAllAsync(query => query.Where(topic => topic.SystemName == systemName && (showHidden || topic.Published)))).FirstOrDefault();
+
+        public async Task<Topic> GetTopicByIdAsync(int topicId) => await _topicRepository.GetByIdAsync(topicId);
     }
 }
 

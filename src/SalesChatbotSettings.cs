@@ -108,7 +108,7 @@ public class SalesChatbotSettings : ISettings
     /// </summary>
     public decimal AiTemperature { get; set; } = 0.2m;
     public int AiMaxOutputTokens { get; set; } = 400;
-    public int AiTimeoutSeconds { get; set; } = 10;
+    public int AiTimeoutSeconds { get; set; } = SalesChatbotDefaults.AiTimeoutSeconds;
     public int AiMaxTurnsHistory { get; set; } = 6;
     public string AiSystemPromptExtra { get; set; } = string.Empty;
     public string AiConnectionOkUtc { get; set; } = string.Empty;

@@ -317,7 +317,7 @@ public class SalesChatbotConfigurationController : BasePluginController
         // Temperature is limited to 0..1 as a decimal. For example, 1.5 is saved as 1.
         settings.AiTemperature = Math.Clamp(model.AiTemperature, 0m, 1m);
         settings.AiMaxOutputTokens = Math.Clamp(model.AiMaxOutputTokens, 64, 1500);
-        settings.AiTimeoutSeconds = Math.Clamp(model.AiTimeoutSeconds, 3, 60);
+        settings.AiTimeoutSeconds = Math.Clamp(model.AiTimeoutSeconds, SalesChatbotDefaults.AiTimeoutMinSeconds, SalesChatbotDefaults.AiTimeoutMaxSeconds);
         settings.AiMaxTurnsHistory = Math.Clamp(model.AiMaxTurnsHistory, 0, 20);
         settings.AiSystemPromptExtra = model.AiSystemPromptExtra ?? string.Empty;
         settings.DailyAiMessageCap = model.DailyAiMessageCap;

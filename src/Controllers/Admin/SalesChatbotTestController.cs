@@ -251,10 +251,10 @@ public class SalesChatbotTestController : BasePluginController
 
             // Only 0..2 become an override; anything else, including null, lets the engine use the
             // configured mode.
-            var modeUsed = modeOverride is >= 0 and <= 2 ? (ChatbotOperationMode)modeOverride.Value : (ChatbotOperationMode?)null;
+            var operationModeOverride = modeOverride is >= 0 and <= 2 ? (ChatbotOperationMode)modeOverride.Value : (ChatbotOperationMode?)null;
 
             var stopwatch = Stopwatch.StartNew();
-            var result = await _engineService.EvaluateAsync(text, store.Id, language.Id, history, modeUsed);
+            var result = await _engineService.EvaluateAsync(text, store.Id, language.Id, history, operationModeOverride);
             stopwatch.Stop();
 
             string? aiSkippedText = null;

@@ -135,8 +135,8 @@ namespace Nop.Plugin.Misc.SalesChatbot.Services.Ai
             // Zero or negative means unset and gives 10 s; other values are clamped, so 2 becomes
             // 3 and 120 becomes 60.
             var seconds = settings.AiTimeoutSeconds > 0
-                ? Math.Clamp(settings.AiTimeoutSeconds, 3, 60)
-                : 10;
+                ? Math.Clamp(settings.AiTimeoutSeconds, SalesChatbotDefaults.AiTimeoutMinSeconds, SalesChatbotDefaults.AiTimeoutMaxSeconds)
+                : SalesChatbotDefaults.AiTimeoutSeconds;
 
             return TimeSpan.FromSeconds(seconds);
         }

@@ -98,7 +98,7 @@ public class ConfigurationValidator : BaseNopValidator<ConfigurationModel>
             .WithMessageAwait(localizationService.GetResourceAsync("Plugins.Misc.SalesChatbot.Fields.AiMaxOutputTokens.Hint"));
 
         RuleFor(model => model.AiTimeoutSeconds)
-            .InclusiveBetween(3, 60)
+            .InclusiveBetween(SalesChatbotDefaults.AiTimeoutMinSeconds, SalesChatbotDefaults.AiTimeoutMaxSeconds)
             .WithMessageAwait(localizationService.GetResourceAsync("Plugins.Misc.SalesChatbot.Fields.AiTimeoutSeconds.Hint"));
 
         RuleFor(model => model.AiMaxTurnsHistory)

@@ -361,8 +361,8 @@ public class ChatbotKnowledgeController : BasePluginController
             // Knowledge.Tester.Ai.{Outcome}.
             if (result.Outcome != Services.Ai.ChatbotAiOutcome.Success)
             {
-                var outcome = await ResourceAsync($"Knowledge.Tester.Ai.{result.Outcome}");
-                return Json(new { success = false, message = outcome });
+                var outcomeMessage = await ResourceAsync($"Knowledge.Tester.Ai.{result.Outcome}");
+                return Json(new { success = false, message = outcomeMessage });
             }
 
             return Json(new

@@ -95,20 +95,20 @@ public class ChatbotLeadController : BasePluginController
         var leads = await _leadService.SearchLeadsAsync(0, null, null, 0, int.MaxValue);
         var sb = new StringBuilder();
         sb.AppendLine("Id,CreatedOnUtc,Name,Email,Phone,Status,Message,ConversationId");
-        foreach (var l in leads)
+        foreach (var lead in leads)
         {
             // Only free-text fields pass through EscapeUntrusted, since they come from chat
             // visitors; ids, the round-trip "O" timestamp and the enum name are produced by code
             // and contain no commas or quotes.
             sb.AppendJoin(',',
-                l.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                l.CreatedOnUtc.ToString("O", System.Globalization.CultureInfo.InvariantCulture),
-                ChatbotCsv.EscapeUntrusted(l.Name),
-                ChatbotCsv.EscapeUntrusted(l.Email),
-                ChatbotCsv.EscapeUntrusted(l.Phone ?? string.Empty),
-                l.Status.ToString(),
-                ChatbotCsv.EscapeUntrusted(l.Message ?? string.Empty),
-                l.ConversationId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                lead.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                lead.CreatedOnUtc.ToString("O", System.Globalization.CultureInfo.InvariantCulture),
+                ChatbotCsv.EscapeUntrusted(lead.Name),
+                ChatbotCsv.EscapeUntrusted(lead.Email),
+                ChatbotCsv.EscapeUntrusted(lead.Phone ?? string.Empty),
+                lead.Status.ToString(),
+                ChatbotCsv.EscapeUntrusted(lead.Message ?? string.Empty),
+                lead.ConversationId.ToString(System.Globalization.CultureInfo.InvariantCulture));
             sb.AppendLine();
         }
 

@@ -69,7 +69,7 @@ public class SalesChatbotPublicController : BasePublicController
     /// Zero or negative settings fall back to 30 minutes.
     /// </summary>
     private static int EffectiveSessionTimeoutMinutes(SalesChatbotSettings settings)
-        => settings.ConversationSessionTimeoutMinutes > 0 ? settings.ConversationSessionTimeoutMinutes : 30;
+        => settings.ConversationSessionTimeoutMinutes > 0 ? settings.ConversationSessionTimeoutMinutes : SalesChatbotDefaults.ConversationSessionTimeoutMinutes;
 
     /// <summary>
     /// Resolves the storefront conversation for a browser session, enforcing the store and
@@ -209,7 +209,7 @@ public class SalesChatbotPublicController : BasePublicController
     [HttpPost]
     [CheckLanguageSeoCode(true)]
     [EnableRateLimiting("sales-chatbot-chat")]
-    [RequestSizeLimit(64 * 1024)]
+    [RequestSizeLimit(SalesChatbotDefaults.PublicRequestSizeLimitBytes)]
     public async Task<IActionResult> Init(string? conversationGuid)
     {
         try
@@ -275,7 +275,7 @@ public class SalesChatbotPublicController : BasePublicController
     [HttpPost]
     [CheckLanguageSeoCode(true)]
     [EnableRateLimiting("sales-chatbot-chat")]
-    [RequestSizeLimit(64 * 1024)]
+    [RequestSizeLimit(SalesChatbotDefaults.PublicRequestSizeLimitBytes)]
     public async Task<IActionResult> Message(string? conversationGuid, string? text)
     {
         var store = await _storeContext.GetCurrentStoreAsync();
@@ -355,7 +355,7 @@ public class SalesChatbotPublicController : BasePublicController
     [HttpPost]
     [CheckLanguageSeoCode(true)]
     [EnableRateLimiting("sales-chatbot-lead")]
-    [RequestSizeLimit(64 * 1024)]
+    [RequestSizeLimit(SalesChatbotDefaults.PublicRequestSizeLimitBytes)]
     public async Task<IActionResult> Lead(string? conversationGuid, string? name, string? email, string? phone, string? message, string? website)
     {
         var store = await _storeContext.GetCurrentStoreAsync();
@@ -406,12 +406,12 @@ public class SalesChatbotPublicController : BasePublicController
             {
                 // A lead this quickly after conversation creation is treated as bot traffic;
                 // reply as success with no DB write.
-                if ((DateTime.UtcNow - conversation.CreatedOnUtc).TotalSeconds < 3)
+                if ((DateTime.UtcNow - conversation.CreatedOnUtc).TotalSeconds < SalesChatbotDefaults.LeadMinSecondsAfterConversationStart)
                     return Json(new { ok = true, message = await WidgetResourceAsync("Lead.Thanks", language.Id) });
 
                 // At most 2 leads are stored per conversation; leads without a conversation are
                 // limited only by the IP check above.
-                if (await _leadService.CountLeadsByConversationAsync(conversation.Id) >= 2)
+                if (await _leadService.CountLeadsByConversationAsync(conversation.Id) >= SalesChatbotDefaults.MaxLeadsPerConversation)
                     return Json(new { ok = true, message = await WidgetResourceAsync("Lead.TooMany", language.Id) });
             }
 

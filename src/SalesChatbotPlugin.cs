@@ -109,7 +109,7 @@ public class SalesChatbotPlugin : BasePlugin, IWidgetPlugin
                 LastEnabledUtc = DateTime.UtcNow,
                 Name = "Sales Chatbot conversation cleanup",
                 Type = "Nop.Plugin.Misc.SalesChatbot.Services.ScheduleTasks.ChatbotCleanupTask, Nop.Plugin.Misc.SalesChatbot",
-                Seconds = 86400,
+                Seconds = SalesChatbotDefaults.CleanupTaskPeriodSeconds,
             });
             return;
         }

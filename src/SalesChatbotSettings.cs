@@ -69,7 +69,7 @@ public class SalesChatbotSettings : ISettings
     /// Conversations older than 90 days are the retention default.
     /// </summary>
     public int ConversationRetentionDays { get; set; } = 90;
-    public int ConversationSessionTimeoutMinutes { get; set; } = 30;
+    public int ConversationSessionTimeoutMinutes { get; set; } = SalesChatbotDefaults.ConversationSessionTimeoutMinutes;
 
     #endregion
 

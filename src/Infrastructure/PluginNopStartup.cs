@@ -75,7 +75,7 @@ namespace Nop.Plugin.Misc.SalesChatbot.Infrastructure
                     return RateLimitPartition.GetFixedWindowLimiter($"scb-chat:{remoteIp}", _ => new FixedWindowRateLimiterOptions
                     {
                         AutoReplenishment = true,
-                        PermitLimit = 60,
+                        PermitLimit = SalesChatbotDefaults.ChatRateLimitPermitPerMinute,
                         QueueLimit = 0,
                         Window = TimeSpan.FromMinutes(1)
                     });
@@ -89,7 +89,7 @@ namespace Nop.Plugin.Misc.SalesChatbot.Infrastructure
                     return RateLimitPartition.GetFixedWindowLimiter($"scb-lead:{remoteIp}", _ => new FixedWindowRateLimiterOptions
                     {
                         AutoReplenishment = true,
-                        PermitLimit = 5,
+                        PermitLimit = SalesChatbotDefaults.LeadRateLimitPermitPerMinute,
                         QueueLimit = 0,
                         Window = TimeSpan.FromMinutes(1)
                     });

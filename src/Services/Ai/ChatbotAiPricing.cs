@@ -55,11 +55,11 @@ namespace Nop.Plugin.Misc.SalesChatbot.Services.Ai
                     {
                         foreach (var (match, prices) in dynamicPricing)
                         {
-                            var byDefault = string.Equals(match, "default", StringComparison.OrdinalIgnoreCase);
+                            var isDefaultEntry = string.Equals(match, "default", StringComparison.OrdinalIgnoreCase);
 
                             // A plain substring test, so a short key such as "gpt-4o" also matches
                             // "gpt-4o-mini". The first matching key in JSON order wins.
-                            if (!byDefault && !modelLower.Contains(match.ToLowerInvariant()))
+                            if (!isDefaultEntry && !modelLower.Contains(match.ToLowerInvariant()))
                                 continue;
 
                             // An entry that lacks either "in" or "out" is skipped entirely instead
@@ -73,7 +73,7 @@ namespace Nop.Plugin.Misc.SalesChatbot.Services.Ai
 
                                 // A real model match stops the `default` catch-all from overwriting a
                                 // match already in hand — whatever order the JSON lists its models in.
-                                if (!byDefault)
+                                if (!isDefaultEntry)
                                     break;
                             }
                         }
@@ -105,9 +105,7 @@ namespace Nop.Plugin.Misc.SalesChatbot.Services.Ai
 
             if (!matched)
             {
-                var (fallbackIn, fallbackOut) = _defaultPricing;
-                inPerM = fallbackIn;
-                outPerM = fallbackOut;
+                (inPerM, outPerM) = _defaultPricing;
             }
 
             // A USD price per million tokens equals micro-USD per token. For example, 1,000 in at

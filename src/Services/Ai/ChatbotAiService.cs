@@ -216,9 +216,9 @@ namespace Nop.Plugin.Misc.SalesChatbot.Services.Ai
                     languageId = languages.FirstOrDefault()?.Id ?? 0;
                 }
 
-                async Task<string> T(string key) =>
+                async Task<string> T(string resourceKey) =>
                     await _localizationService.GetResourceAsync(
-                        "Plugins.Misc.SalesChatbot." + key, languageId);
+                        "Plugins.Misc.SalesChatbot." + resourceKey, languageId);
 
                 // The store's own name, else the first store's name, else empty, so the format
                 // call always gets a value.
@@ -271,7 +271,7 @@ namespace Nop.Plugin.Misc.SalesChatbot.Services.Ai
             var settings = await _settingService.LoadSettingAsync<SalesChatbotSettings>(request.StoreId);
 
             // OperationMode 0 (rules only) is the explicit off switch: no provider call.
-            if (settings.OperationMode == 0)
+            if (settings.OperationMode == (int)Domain.ChatbotOperationMode.RulesOnly)
                 return new ChatbotAiTurnResult { Outcome = ChatbotAiOutcome.NotEnabled };
 
             // The stored API key; empty means unset, which means rules only rather than an

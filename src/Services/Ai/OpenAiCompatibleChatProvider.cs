@@ -41,7 +41,7 @@ public class OpenAiCompatibleChatProvider : IChatAiProvider
         // The system text always goes first, ahead of every history turn, so the model reads it
         // before the conversation.
         var messages = new List<object> { new { role = "system", content = ChatAiProviderFactory.ComposeSystemText(request) } };
-        messages.AddRange(request.History.Select(turn => (object)new { role = turn.role, content = turn.text }));
+        messages.AddRange(request.History.Select(turn => new { role = turn.role, content = turn.text }));
 
         var body = new { model = request.ModelId, temperature = request.Temperature, max_tokens = request.MaxOutputTokens, messages };
 

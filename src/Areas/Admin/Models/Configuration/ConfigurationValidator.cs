@@ -112,7 +112,7 @@ public class ConfigurationValidator : BaseNopValidator<ConfigurationModel>
         // A model id is required in every operation mode except 0.
         RuleFor(model => model.AiModelId)
             .NotEmpty()
-            .When(model => model.OperationMode != 0)
+            .When(model => model.OperationMode != (int)Domain.ChatbotOperationMode.RulesOnly)
             .WithMessageAwait(localizationService.GetResourceAsync("Plugins.Misc.SalesChatbot.Fields.AiModelId.Hint"));
 
         // The Base URL is only checked when the mode is not 0 and the provider value is 1; for
@@ -120,7 +120,7 @@ public class ConfigurationValidator : BaseNopValidator<ConfigurationModel>
         RuleFor(model => model.AiBaseUrl)
             .NotEmpty()
             .Must(IsAcceptableAiBaseUrl)
-            .When(model => model.OperationMode != 0 && model.AiProvider == 1)
+            .When(model => model.OperationMode != (int)Domain.ChatbotOperationMode.RulesOnly && model.AiProvider == 1)
             .WithMessageAwait(localizationService.GetResourceAsync("Plugins.Misc.SalesChatbot.Fields.AiBaseUrl.Hint"));
 
         // As with the lead e-mail, a blank admin address disables the check instead of failing it.

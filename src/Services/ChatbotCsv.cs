@@ -68,7 +68,7 @@ public static class ChatbotCsv
                     currentRow.Add(field.ToString());
                     field.Clear();
                     // Rows whose fields are all empty, such as blank lines, are skipped.
-                    if (currentRow.Any(field => field.Length > 0))
+                    if (currentRow.Any(value => value.Length > 0))
                         rows.Add(currentRow.ToArray());
                     currentRow = new List<string>();
                     break;
@@ -80,7 +80,7 @@ public static class ChatbotCsv
 
         // The last row is flushed here because content need not end with a newline.
         currentRow.Add(field.ToString());
-        if (currentRow.Any(field => field.Length > 0))
+        if (currentRow.Any(value => value.Length > 0))
             rows.Add(currentRow.ToArray());
 
         return rows;

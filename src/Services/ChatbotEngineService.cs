@@ -153,46 +153,46 @@ public class ChatbotEngineService : IChatbotEngineService
 	/// </summary>
 	private static decimal ScoreEntry(ChatbotKnowledgeEntry entry, IList<string> messageTokens)
 	{
-		List<string> list = (from term in ParseStringArray(entry.KeywordsJson).Concat(ParseStringArray(entry.SynonymsJson))
+		List<string> terms = (from term in ParseStringArray(entry.KeywordsJson).Concat(ParseStringArray(entry.SynonymsJson))
 			select ChatbotTextNormalizer.Fold(term)
 			into term where term.Length > 0
 			select term).Distinct().ToList();
-		List<string> list2 = list.Where((string term) => term.Contains(' ')).ToList();
-		list2.Add(ChatbotTextNormalizer.Fold(entry.Question));
+		List<string> phrases = terms.Where((string term) => term.Contains(' ')).ToList();
+		phrases.Add(ChatbotTextNormalizer.Fold(entry.Question));
 		// Multi-word keywords and the whole folded question must appear as a contiguous phrase;
 		// any such hit is treated as a certain match and ends scoring early.
-		foreach (string phrase in list2)
+		foreach (string phrase in phrases)
 		{
 			if (ChatbotTextNormalizer.ContainsPhrase(messageTokens, phrase))
 			{
 				return 1.0m;
 			}
 		}
-		List<string> list3 = list.Where((string term) => !term.Contains(' ')).ToList();
-		int num = list3.Count((string keyword) => messageTokens.Any((string token) => ChatbotTextNormalizer.TokenMatches(token, keyword)));
-		decimal num2 = 0.0m;
-		if (num > 0)
+		List<string> singleWordTerms = terms.Where((string term) => !term.Contains(' ')).ToList();
+		int matchedKeywordCount = singleWordTerms.Count((string keyword) => messageTokens.Any((string token) => ChatbotTextNormalizer.TokenMatches(token, keyword)));
+		decimal score = 0.0m;
+		if (matchedKeywordCount > 0)
 		{
 			// One matched single-word keyword scores 0.7 and two or more score 0.85; the
 			// question-token bonus below adds at most 0.1, so keyword-only matches never reach the
 			// 1.0 that phrase or full-question matches get.
-			num2 = 0.55m + 0.3m * Math.Min(1.0m, (decimal)num / 2m);
+			score = 0.55m + 0.3m * Math.Min(1.0m, matchedKeywordCount / 2m);
 		}
-		if (num2 > 0m)
+		if (score > 0m)
 		{
-			IList<string> list4 = ChatbotTextNormalizer.Tokenize(entry.Question);
-			if (list4.Count > 0)
+			IList<string> questionTokens = ChatbotTextNormalizer.Tokenize(entry.Question);
+			if (questionTokens.Count > 0)
 			{
-				int num3 = list4.Count((string questionToken) => messageTokens.Any((string token) => ChatbotTextNormalizer.TokenMatches(token, questionToken)));
+				int matchedQuestionTokenCount = questionTokens.Count((string questionToken) => messageTokens.Any((string token) => ChatbotTextNormalizer.TokenMatches(token, questionToken)));
 				// Example: two keywords hit (0.85) and 3 of 4 question tokens appear, giving 0.85
 				// + 0.075 = 0.925. The bonus applies only when a keyword already matched, so
 				// question words alone never score an entry above zero.
-				num2 += 0.1m * (decimal)num3 / (decimal)list4.Count;
+				score += 0.1m * matchedQuestionTokenCount / questionTokens.Count;
 			}
 		}
 		// Caps the score at 1.0 so that only a phrase or full-question hit can produce exactly
 		// 1.0, which the AiFirst check in EvaluateCoreAsync relies on.
-		return Math.Min(1.0m, num2);
+		return Math.Min(1.0m, score);
 	}
 
 	private async Task<bool> IsFilteredAsync(IList<string> messageTokens, SalesChatbotSettings settings, int languageId)
@@ -220,18 +220,18 @@ public class ChatbotEngineService : IChatbotEngineService
 	{
 		// Copies the intent words into a fresh set each call, because the winner's keyword tokens
 		// are added to it.
-		HashSet<string> hashSet = new HashSet<string>(_productIntentWords, StringComparer.Ordinal);
+		HashSet<string> excludedTokens = new HashSet<string>(_productIntentWords, StringComparer.Ordinal);
 		if (winner != null)
 		{
-			foreach (string item in ParseStringArray(winner.KeywordsJson).Concat(ParseStringArray(winner.SynonymsJson)))
+			foreach (string term in ParseStringArray(winner.KeywordsJson).Concat(ParseStringArray(winner.SynonymsJson)))
 			{
-				foreach (string item2 in ChatbotTextNormalizer.Tokenize(item))
+				foreach (string termToken in ChatbotTextNormalizer.Tokenize(term))
 				{
-					hashSet.Add(item2);
+					excludedTokens.Add(termToken);
 				}
 			}
 		}
-		return messageTokens.Where((string token) => !hashSet.Contains(token)).ToList();
+		return messageTokens.Where((string token) => !excludedTokens.Contains(token)).ToList();
 	}
 
 	private async Task<IList<Product>> FindProductsAsync(IList<string> queryTokens, int storeId, int languageId, int maxCount)
@@ -291,7 +291,7 @@ public class ChatbotEngineService : IChatbotEngineService
 		Currency currency = await _workContext.GetWorkingCurrencyAsync();
 		// The final price is in the primary store currency and is converted to the shopper's
 		// working currency before formatting.
-		decimal price = (await _priceCalculationService.GetFinalPriceAsync(product, customer, store, 0m, includeDiscounts: true)).Item2;
+		decimal price = (await _priceCalculationService.GetFinalPriceAsync(product, customer, store, 0m, includeDiscounts: true)).finalPrice;
 		decimal amount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(price, currency);
 		return await _priceFormatter.FormatPriceAsync(amount);
 	}
@@ -299,7 +299,7 @@ public class ChatbotEngineService : IChatbotEngineService
 	private async Task<IList<ChatbotProductCard>> SearchProductCardsAsync(IList<string> queryTokens, int storeId, int languageId)
 	{
 		List<ChatbotProductCard> cards = new List<ChatbotProductCard>();
-		foreach (Product product in await FindProductsAsync(queryTokens, storeId, languageId, 4))
+		foreach (Product product in await FindProductsAsync(queryTokens, storeId, languageId, SalesChatbotDefaults.MaxProductCards))
 		{
 			string seName = await _urlRecordService.GetSeNameAsync(product);
 			Picture? picture = (await _pictureService.GetPicturesByProductIdAsync(product.Id, 1)).FirstOrDefault();
@@ -327,16 +327,16 @@ public class ChatbotEngineService : IChatbotEngineService
 		blocks.Add(storeBlock.ToString());
 		// The scored list is already sorted best first. When nothing scored, the first six active
 		// entries by DisplayOrder are used so the model still has store facts.
-		List<ChatbotKnowledgeEntry> list = (from candidate in scored
-			select candidate.Entry).Take(6).ToList();
-		if (list.Count == 0)
+		List<ChatbotKnowledgeEntry> contextEntries = (from candidate in scored
+			select candidate.Entry).Take(SalesChatbotDefaults.AiContextKnowledgeCount).ToList();
+		if (contextEntries.Count == 0)
 		{
-			list = (await _knowledgeBaseService.GetActiveEntriesAsync(storeId, languageId)).OrderBy((ChatbotKnowledgeEntry entry) => entry.DisplayOrder).Take(6).ToList();
+			contextEntries = (await _knowledgeBaseService.GetActiveEntriesAsync(storeId, languageId)).OrderBy((ChatbotKnowledgeEntry entry) => entry.DisplayOrder).Take(SalesChatbotDefaults.AiContextKnowledgeCount).ToList();
 		}
-		if (list.Count > 0)
+		if (contextEntries.Count > 0)
 		{
 			StringBuilder knowledgeBlock = new StringBuilder("=== KNOWLEDGE BASE (answer only from these facts) ===");
-			foreach (ChatbotKnowledgeEntry entry in list)
+			foreach (ChatbotKnowledgeEntry entry in contextEntries)
 			{
 				knowledgeBlock.Append($"\nQ: {entry.Question}");
 				knowledgeBlock.Append($"\nA: {ChatbotAiPrompt.StripTags(entry.AnswerHtml)}");
@@ -344,11 +344,11 @@ public class ChatbotEngineService : IChatbotEngineService
 			blocks.Add(knowledgeBlock.ToString());
 		}
 		// Unlike the rule path, this strips only the intent words, not any entry's keywords.
-		IList<Product> source = await FindProductsAsync(BuildResidualQueryTokens(messageTokens, null), storeId, languageId, 5);
-		if (source.Count > 0)
+		IList<Product> products = await FindProductsAsync(BuildResidualQueryTokens(messageTokens, null), storeId, languageId, SalesChatbotDefaults.AiContextProductCount);
+		if (products.Count > 0)
 		{
 			StringBuilder catalogBlock = new StringBuilder("=== CATALOG (repeat prices and availability verbatim; never invent them) ===");
-			foreach (Product product in source)
+			foreach (Product product in products)
 			{
 				string seName = await _urlRecordService.GetSeNameAsync(product);
 				string priceText = await FormatPriceAsync(product, languageId);
@@ -500,7 +500,7 @@ public class ChatbotEngineService : IChatbotEngineService
 			orderby candidate.Score descending, candidate.Entry.DisplayOrder
 			select candidate).ToList();
 		(decimal AutoThreshold, decimal DisambiguationThreshold) thresholds = (_thresholds.TryGetValue(settings.EngineSensitivity, out var configuredThresholds) ? configuredThresholds : _thresholds[1]);
-		ChatbotEngineResult result2 = new ChatbotEngineResult
+		ChatbotEngineResult reply = new ChatbotEngineResult
 		{
 			Score = scored.FirstOrDefault().Score,
 			ModeUsed = mode,
@@ -528,12 +528,11 @@ public class ChatbotEngineService : IChatbotEngineService
 			bool includeLead = settings.LeadCaptureEnabled && (scored.Count == 0 || scored[0].Score < thresholds.DisambiguationThreshold);
 			(ChatbotEngineResult? Result, ChatbotAiOutcome Outcome) aiResult = await TryAiAnswerAsync(text, messageTokens, scored, history, cards, storeId, languageId, settings, includeLead);
 			ChatbotEngineResult? result = aiResult.Result;
-			ChatbotAiOutcome outcome = aiResult.Outcome;
-			result2.AiAttemptOutcome = outcome;
+			reply.AiAttemptOutcome = aiResult.Outcome;
 			if (result != null)
 			{
-				result.Score = result2.Score;
-				result.Candidates = result2.Candidates;
+				result.Score = reply.Score;
+				result.Candidates = reply.Candidates;
 				result.MatchedEntryId = ((scored.Count > 0) ? scored[0].Entry.Id : 0);
 				result.ModeUsed = mode;
 				return result;
@@ -547,74 +546,73 @@ public class ChatbotEngineService : IChatbotEngineService
 			// searched.
 			if (winner.Category == ChatbotEntryCategory.Products && winner.LinkedProductId == 0)
 			{
-				IList<string> residual2 = BuildResidualQueryTokens(messageTokens, winner);
-				IList<ChatbotProductCard> searchedCards = await SearchProductCardsAsync(residual2, storeId, languageId);
+				IList<string> residual = BuildResidualQueryTokens(messageTokens, winner);
+				IList<ChatbotProductCard> searchedCards = await SearchProductCardsAsync(residual, storeId, languageId);
 				if (searchedCards.Count > 0)
 				{
-					result2.Band = ChatbotReplyBand.Auto;
-					result2.Source = ChatbotMessageSource.Product;
-					result2.Text = await ResourceAsync("Products.Intro", languageId);
-					result2.Products = searchedCards;
-					result2.MatchedEntryId = winner.Id;
-					result2.MatchedQuestion = winner.Question;
-					return result2;
+					reply.Band = ChatbotReplyBand.Auto;
+					reply.Source = ChatbotMessageSource.Product;
+					reply.Text = await ResourceAsync("Products.Intro", languageId);
+					reply.Products = searchedCards;
+					reply.MatchedEntryId = winner.Id;
+					reply.MatchedQuestion = winner.Question;
+					return reply;
 				}
 				// Leftover terms with no hits mean the shopper asked for something the catalog
 				// lacks. When no terms are left at all, control falls through to the entry's
 				// static answer.
-				if (residual2.Count > 0)
+				if (residual.Count > 0)
 				{
-					result2.Band = ChatbotReplyBand.Fallback;
-					result2.Source = ChatbotMessageSource.Fallback;
-					result2.Text = await ResourceAsync("Products.NoResults", languageId);
-					result2.OfferLead = settings.LeadCaptureEnabled;
-					result2.MatchedEntryId = winner.Id;
-					result2.MatchedQuestion = winner.Question;
-					return result2;
+					reply.Band = ChatbotReplyBand.Fallback;
+					reply.Source = ChatbotMessageSource.Fallback;
+					reply.Text = await ResourceAsync("Products.NoResults", languageId);
+					reply.OfferLead = settings.LeadCaptureEnabled;
+					reply.MatchedEntryId = winner.Id;
+					reply.MatchedQuestion = winner.Question;
+					return reply;
 				}
 			}
-			result2.Band = ChatbotReplyBand.Auto;
-			result2.Source = ChatbotMessageSource.Rule;
-			result2.AnswerHtml = winner.AnswerHtml;
-			result2.Buttons = ParseButtons(winner.ButtonsJson);
-			result2.MatchedEntryId = winner.Id;
-			result2.MatchedQuestion = winner.Question;
-			return result2;
+			reply.Band = ChatbotReplyBand.Auto;
+			reply.Source = ChatbotMessageSource.Rule;
+			reply.AnswerHtml = winner.AnswerHtml;
+			reply.Buttons = ParseButtons(winner.ButtonsJson);
+			reply.MatchedEntryId = winner.Id;
+			reply.MatchedQuestion = winner.Question;
+			return reply;
 		}
 		// Takes at most 4 options. These include the top entry, which scored below the auto
 		// cutoff.
-		var options = scored.Where(candidate => candidate.Score >= thresholds.DisambiguationThreshold).Take(4).ToList();
+		var options = scored.Where(candidate => candidate.Score >= thresholds.DisambiguationThreshold).Take(SalesChatbotDefaults.MaxDisambiguationOptions).ToList();
 		if (options.Count > 0)
 		{
-			result2.Band = ChatbotReplyBand.Disambiguation;
-			result2.Source = ChatbotMessageSource.Disambiguation;
-			result2.Text = await ResourceAsync("Disambiguation.Prompt", languageId);
-			result2.Options = options.Select((candidate) => new ChatbotOption
+			reply.Band = ChatbotReplyBand.Disambiguation;
+			reply.Source = ChatbotMessageSource.Disambiguation;
+			reply.Text = await ResourceAsync("Disambiguation.Prompt", languageId);
+			reply.Options = options.Select((candidate) => new ChatbotOption
 			{
 				EntryId = candidate.Entry.Id,
 				Question = candidate.Entry.Question
 			}).ToList();
-			return result2;
+			return reply;
 		}
 		IList<ChatbotProductCard> fallbackCards = new List<ChatbotProductCard>();
 		if (messageTokens.Any((string token) => _productIntentWords.Contains(token)) || messageTokens.Count <= 4)
 		{
-			IList<string> residual3 = BuildResidualQueryTokens(messageTokens, null);
-			fallbackCards = await SearchProductCardsAsync(residual3, storeId, languageId);
+			IList<string> residual = BuildResidualQueryTokens(messageTokens, null);
+			fallbackCards = await SearchProductCardsAsync(residual, storeId, languageId);
 		}
 		// In Mixed mode the AI is tried only after rules and disambiguation have both failed. The
 		// product cards found above are attached to its reply, and if the AI fails they are shown
 		// on their own.
 		if (mode == ChatbotOperationMode.Mixed)
 		{
-			(ChatbotEngineResult? Result, ChatbotAiOutcome Outcome) aiResult2 = await TryAiAnswerAsync(text, messageTokens, scored, history, fallbackCards, storeId, languageId, settings, settings.LeadCaptureEnabled);
-			ChatbotEngineResult? result = aiResult2.Result;
-			ChatbotAiOutcome outcome = aiResult2.Outcome;
-			result2.AiAttemptOutcome = outcome;
+			(ChatbotEngineResult? Result, ChatbotAiOutcome Outcome) aiResult = await TryAiAnswerAsync(text, messageTokens, scored, history, fallbackCards, storeId, languageId, settings, settings.LeadCaptureEnabled);
+			ChatbotEngineResult? result = aiResult.Result;
+			reply.AiAttemptOutcome = aiResult.Outcome;
 			if (result != null)
 			{
-				result.Score = result2.Score;
-				result.Candidates = result2.Candidates;
+				result.Score = reply.Score;
+				result.Candidates = reply.Candidates;
 				result.MatchedEntryId = ((scored.Count > 0) ? scored[0].Entry.Id : 0);
 				result.ModeUsed = mode;
 				return result;
@@ -622,16 +620,16 @@ public class ChatbotEngineService : IChatbotEngineService
 		}
 		if (fallbackCards.Count > 0)
 		{
-			result2.Band = ChatbotReplyBand.Fallback;
-			result2.Source = ChatbotMessageSource.Product;
-			result2.Text = await ResourceAsync("Products.Intro", languageId);
-			result2.Products = fallbackCards;
-			return result2;
+			reply.Band = ChatbotReplyBand.Fallback;
+			reply.Source = ChatbotMessageSource.Product;
+			reply.Text = await ResourceAsync("Products.Intro", languageId);
+			reply.Products = fallbackCards;
+			return reply;
 		}
-		result2.Band = ChatbotReplyBand.Fallback;
-		result2.Source = ChatbotMessageSource.Fallback;
-		result2.Text = await ResourceAsync("Fallback.NoMatch", languageId);
-		result2.OfferLead = settings.LeadCaptureEnabled;
-		return result2;
+		reply.Band = ChatbotReplyBand.Fallback;
+		reply.Source = ChatbotMessageSource.Fallback;
+		reply.Text = await ResourceAsync("Fallback.NoMatch", languageId);
+		reply.OfferLead = settings.LeadCaptureEnabled;
+		return reply;
 	}
 }

@@ -130,11 +130,9 @@ public class ChatbotLeadService : IChatbotLeadService
             // string.Format throw, which the catch below logs.
             var subject = string.Format(await L("Lead.Email.Subject"), storeName, lead.Name);
             var heading = WebUtility.HtmlEncode(await L("Lead.Email.Heading"));
-            var nameLabel = await L("Lead.Email.Name");
-            var nameRow = WebUtility.HtmlEncode(nameLabel);
+            var nameLabel = WebUtility.HtmlEncode(await L("Lead.Email.Name"));
             var nameValue = WebUtility.HtmlEncode(lead.Name);
-            var emailLabel = await L("Lead.Email.EmailLabel");
-            var emailRow = WebUtility.HtmlEncode(emailLabel);
+            var emailLabel = WebUtility.HtmlEncode(await L("Lead.Email.EmailLabel"));
             var emailValue = WebUtility.HtmlEncode(lead.Email);
 
             // Phone and message rows are left out entirely when blank, rather than shown as empty
@@ -153,8 +151,8 @@ public class ChatbotLeadService : IChatbotLeadService
             // HTML renderer.
             var body =
                 $"<h2>{heading}</h2>" +
-                $"<p><strong>{nameRow}:</strong> {nameValue}</p>" +
-                $"<p><strong>{emailRow}:</strong> {emailValue}</p>" +
+                $"<p><strong>{nameLabel}:</strong> {nameValue}</p>" +
+                $"<p><strong>{emailLabel}:</strong> {emailValue}</p>" +
                 $"{phoneRow}{messageRow}" +
                 $"<p>{WebUtility.HtmlEncode(string.Format(footerText, storeName))}</p>";
 

@@ -3,13 +3,13 @@ using Nop.Plugin.Misc.SalesChatbot.Services.Ai;
 
 namespace Nop.Plugin.Misc.SalesChatbot.Services;
 
-/// <summary>One tappable reply button. Action is "send" (Value is the text to send) or "link" (Value is the URL).</summary>
+/// <summary>One tappable reply button. Action is "postback" (Value is the text to send), "url" (Value is the URL) or "lead" (opens the lead form).</summary>
 public class ChatbotButton
 {
     public string Label { get; set; }
     /// <summary>
-    /// Only "send" and "link" are described for Action; the type itself does not restrict the
-    /// string.
+    /// Only "postback", "url" and "lead" are described for Action; the type itself does not restrict
+    /// the string.
     /// </summary>
     public string Action { get; set; }
     public string Value { get; set; }

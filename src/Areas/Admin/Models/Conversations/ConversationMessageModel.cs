@@ -26,7 +26,7 @@ public record ConversationMessageModel : BaseNopModel
     public string Text { get; set; }
 
     /// <summary>
-    /// Gets or sets the original raw message text.
+    /// Gets or sets the localized name of the message source.
     /// </summary>
     public string SourceText { get; set; }
 

@@ -40,7 +40,7 @@ public record OnboardingStepModel : BaseNopModel
     public string ActionText { get; set; }
 
     /// <summary>
-    /// True only on the catalog-review step: adds an "I've reviewed it" control.
+    /// True only on the knowledge-review step: adds an "I've reviewed it" control.
     /// </summary>
     public bool ShowMarkReviewed { get; set; }
 
